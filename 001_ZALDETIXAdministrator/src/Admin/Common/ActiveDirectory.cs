@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ValsaVex.Common
+{
+    public class ActiveDirectory
+    {
+        public List<string> OrganizationalUnits { get; set; }
+    }
+}

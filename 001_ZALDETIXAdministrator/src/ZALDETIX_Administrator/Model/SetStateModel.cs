@@ -1,0 +1,11 @@
+using ValsaVex.Framework;
+using ValsaVex.Implementation.ZALDETIXConsumer.MPGWUserStatus;
+
+namespace ValsaVex.Model
+{
+    public class SetStateModel
+    {
+        public string MobileNumber { get; set; }
+        public UserInformation.MemberState SelectedMemberState { get; set; }
+    }
+}
