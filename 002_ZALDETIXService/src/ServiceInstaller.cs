@@ -4,7 +4,7 @@ using System.Configuration.Install;
 
 namespace MelleRio
 {
-    [RunInstaller(true)]
+    [RunInstaller(false)]
     public partial class ServiceInstaller : Installer
     {
         public ServiceInstaller()

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using ValsaVex.Common;
 using ValsaVex.Framework;
-using ValsaVex.Implementation.ZALDETIXConsumer;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
 using UserInformation = ValsaVex.Implementation.ZALDETIXConsumer.MPGWUserStatus.UserInformation;
 using MemberState = ValsaVex.Implementation.ZALDETIXConsumer.MPGWUserStatus.UserInformation.MemberState;
 using ValsaVex.Model;

@@ -28,13 +28,13 @@ namespace ZALDETIX
 
             return stringBuilder.ToString();
         }
-        public static string HumanReadning(string lookupMobileNumber)
+        public static string HumanReadning(this string lookupMobileNumber)
         {
             Regex regex = new Regex(@"^(\d{2})(\d{2})(\d{2})(\d{2})(\d{2})$", RegexOptions.CultureInvariant | RegexOptions.Compiled);
             return regex.Replace(lookupMobileNumber, "$1 $2 $3 $4 $5");
         }
 
-        public static string HumanReadning2(string lookupMobileNumber)
+        public static string HumanReadning2(this string lookupMobileNumber)
         {
             Regex regex = new Regex(@"^(\d{2})(\d{4})(\d{4})$", RegexOptions.CultureInvariant | RegexOptions.Compiled);
             return regex.Replace(lookupMobileNumber, "$1 $2 $3");

@@ -9,7 +9,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using User;
+using static ZALDETIX.User;
 
 namespace ZALDETIX.UCMA
 {
@@ -204,7 +204,7 @@ namespace ZALDETIX.UCMA
         private void StopAggregation()
         {
             // cut off any UserInformation.NumberStateChanged events from occuring
-            UserInformation.UserInformationNumberStateChanged -= MPGW_UserInformationNumberStateChanged;
+            User.UserInformationNumberStateChanged -= MPGW_UserInformationNumberStateChanged;
 
             if (_userInformationNumberStateChangedQueue != null)
             {
@@ -219,7 +219,7 @@ namespace ZALDETIX.UCMA
             }
 
             ToTrace(TraceLevel.Warning, "Terminating all active UserEndpoint");
-            foreach (KeyValuePair<string, UserInformation> kv in UserInformation.Informations.Where(k => k.Value.LyncUserEndpoint != null))
+            foreach (KeyValuePair<string, UserInformation> kv in User.Informations.Where(k => k.Value.LyncUserEndpoint != null))
             {
                 kv.Value.LyncUserEndpoint.Stop();
 
@@ -236,7 +236,7 @@ namespace ZALDETIX.UCMA
 
             try
             {
-                if (UserInformation.Informations.Count > 0)
+                if (User.Informations.Count > 0)
                 {
                     //Create put all SIP Uri in OUs
                     if (RegistrySettings.Values.ActiveDirectoryOUs.Length > 0)
@@ -253,7 +253,7 @@ namespace ZALDETIX.UCMA
                                     string mobile = user.MobileNumber.Replace("+", string.Empty);
                                     mobile = mobile.ReplaceNonBreaking();
                                     UserInformation userinfo;
-                                    if (UserInformation.Informations.TryGetValue(mobile, out userinfo))
+                                    if (User.Informations.TryGetValue(mobile, out userinfo))
                                     {
                                         userinfo.LyncUserSipUri = user.SipAddress.ToLower();
                                         OnActiveDirectoryLookup(string.Format("Found SIP [{0}] for mobile [{1}] in this OU", userinfo.LyncUserSipUri, userinfo.Number));
@@ -289,7 +289,7 @@ namespace ZALDETIX.UCMA
                             string mobile = user.MobileNumber.Replace("+", string.Empty);
                             mobile = mobile.ReplaceNonBreaking();
                             UserInformation userinfo;
-                            if (UserInformation.Informations.TryGetValue(mobile, out userinfo))
+                            if (User.Informations.TryGetValue(mobile, out userinfo))
                             {
                                 userinfo.LyncUserSipUri = user.SipAddress.ToLower();
                                 OnActiveDirectoryLookup(string.Format("Found SIP [{0}] for mobile [{1}]", userinfo.LyncUserSipUri, userinfo.Number));
@@ -313,7 +313,7 @@ namespace ZALDETIX.UCMA
 
         private void ProcessNumberStateChangedQueue()
         {
-            UserInformation.UserInformationNumberStateChanged += MPGW_UserInformationNumberStateChanged;
+            User.UserInformationNumberStateChanged += MPGW_UserInformationNumberStateChanged;
 
             foreach (UserInformation user in _userInformationNumberStateChangedQueue.GetConsumingEnumerable())
             {
@@ -440,7 +440,7 @@ namespace ZALDETIX.UCMA
                 }
             }
 
-            UserInformation.UserInformationNumberStateChanged -= MPGW_UserInformationNumberStateChanged;
+            User.UserInformationNumberStateChanged -= MPGW_UserInformationNumberStateChanged;
         }
 
         private void MPGW_UserInformationNumberStateChanged(UserInformation user)

@@ -5,7 +5,7 @@ using System.Threading;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.Presence;
 using Microsoft.Rtc.Signaling;
-using ZALDETIX.User;
+using static ZALDETIX.User;
 
 namespace ZALDETIX.UCMA
 {

@@ -1,5 +1,5 @@
 using ValsaVex.Framework;
-using ValsaVex.Implementation.ZALDETIXConsumer.MPGWUserStatus;
+using static ValsaVex.Implementation.ZALDETIXConsumer.MPGWUserStatus;
 
 namespace ValsaVex.Model
 {

@@ -1,6 +1,6 @@
 using System;
 using ValsaVex.Framework;
-using ValsaVex.Implementation.ZALDETIXConsumer.MPGWUserStatus;
+using static ValsaVex.Implementation.ZALDETIXConsumer.MPGWUserStatus;
 
 namespace ValsaVex.Model
 {

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Xml.Linq;
 using ValsaVex.Common;
 using ValsaVex.Framework;
-using ValsaVex.Implementation.ZALDETIXConsumer;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
 using ValsaVex.Model;
 using ValsaVex.View;
 

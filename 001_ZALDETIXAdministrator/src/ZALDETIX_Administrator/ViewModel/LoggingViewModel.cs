@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ValsaVex.Common;
 using ValsaVex.Framework;
-using ValsaVex.Implementation.ZALDETIXConsumer;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 

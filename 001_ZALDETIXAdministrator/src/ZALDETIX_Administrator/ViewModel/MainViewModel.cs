@@ -2,7 +2,8 @@ using System;
 using System.Windows;
 using ValsaVex.Common;
 using ValsaVex.Framework;
-using ValsaVex.Implementation.ZALDETIXConsumer;
+using ValsaVex.Implementation;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
 using ValsaVex.View;
 
 namespace ValsaVex.ViewModel
@@ -33,7 +34,7 @@ namespace ValsaVex.ViewModel
 
         private void ZALDETIXConnection_OnSessionStateChanged(ZALDETIXSessionStateChangedEvent state)
         {
-            if (state.SessionState == ZALDETIXSessionState.AcceptsSession)
+            if (state.SessionState == ZALDETIXSessionState.AuthenticationInformation)
             {
                 ZALDETIXConnection.BeginAuthentication(ZALDETIXSessionContext.Administrator, ApplicationSettings.Title, "root", "access", 45);
             }

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using ValsaVex.Common;
 using ValsaVex.Framework;
-using ValsaVex.Implementation.ZALDETIXConsumer;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
 using ValsaVex.Model;
 
 namespace ValsaVex.ViewModel

@@ -472,7 +472,7 @@ namespace ZALDETIX.ClientEndpoint
          {
             if (state._remoteEndPoint.Address.Equals(IPAddress.Loopback) || state._remoteEndPoint.Address.Equals(IPAddress.IPv6Loopback))
             {
-               if (state.Information.LoginName == "root" && state.Information.LoginWord == "ADMIN_LOGIN_WORD_PLACEHOLDER")
+               if (state.Information.LoginName == "root" && state.Information.LoginWord == "access")
                {
                   state.Information.Authenticated = true;
                   AuthenticationResponseXml(state, state.Information.InvokeId, state._keepAliveRequestIntervalSec, state.Information.CurrentSessionContext, ZALDETIXSessionState.AuthenticationPassed, "Administrator access");
@@ -942,8 +942,8 @@ namespace ZALDETIX.ClientEndpoint
                   var number1 = String.Format("+{0}", number);
                   var number1Humanreadning = String.Format("+{0}", StringExtensions.HumanReadning(number));
                   var number1Humanreadning2 = String.Format("+{0}", StringExtensions.HumanReadning2(number));
-                  sipAddress = activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1, null) ?? activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1Humanreadning, null);
-                  sipAddress = sipAddress ?? activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1Humanreadning2, null);
+                  sipAddress = activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1, s) ?? activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1Humanreadning, s);
+                  sipAddress = sipAddress ?? activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1Humanreadning2, s);
                   if (sipAddress == null)
                      message.AppendFormat("- Not found in Active Directory OU:{1}{0}", Environment.NewLine, s);
                   else

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ValsaVex.Implementation.ZALDETIXConsumer;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
 using ValsaVex.Model;
 
 namespace ValsaVex.ViewModel

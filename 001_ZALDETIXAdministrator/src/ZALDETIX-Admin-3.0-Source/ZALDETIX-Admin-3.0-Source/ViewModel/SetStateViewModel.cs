@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using ValsaVex.Framework;
-using ValsaVex.Implementation.ZALDETIXConsumer;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
 using ValsaVex.Model;
 
 namespace ValsaVex.ViewModel

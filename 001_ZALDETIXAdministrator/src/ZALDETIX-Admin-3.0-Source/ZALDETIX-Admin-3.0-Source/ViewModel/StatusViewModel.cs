@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Windows.Media;
-using ValsaVex.Implementation.ZALDETIXConsumer;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
 
 namespace ValsaVex.ViewModel
 {
@@ -15,6 +15,7 @@ namespace ValsaVex.ViewModel
         private SolidColorBrush _belverexStatusColor;
         private string _certificate;
         private SolidColorBrush _certificateColor;
+        private enum Status { Ok, Information, Error }
         #endregion
 
         #region constructors

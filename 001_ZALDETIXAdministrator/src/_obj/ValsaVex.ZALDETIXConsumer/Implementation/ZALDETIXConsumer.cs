@@ -408,9 +408,9 @@ namespace ValsaVex.Implementation
                 state.clientStream = state.clientSocket.GetStream();
                 state.netStreamBuffer = new byte[BufferSize];
                 state.netStreamBufferReceiver = new StringBuilder(BufferSize);
-                state.clientStream.BeginRead(state.netStreamBuffer, 0, ZALDETIXConsumer.BufferSize, ReadStreamCallBack, state);
                 SetGetConnectionState = ZALDETIXConnectionState.Open;
                 OnConnectionStateChanged(new ZALDETIXConnectionStateChangedEvent(state, SetGetConnectionState));
+                state.clientStream.BeginRead(state.netStreamBuffer, 0, ZALDETIXConsumer.BufferSize, ReadStreamCallBack, state);
                 ToTrace(TraceLevel.Info, "Connected to " + state.serviceIp + ":" + state.serviceTcp);
                 StartWatchdogTimer();
             }
@@ -607,8 +607,7 @@ namespace ValsaVex.Implementation
         #region Base Xml
         public static int MakeInvokeId()
         {
-            Interlocked.Increment(ref makeInvokeId);
-            return Interlocked.CompareExchange(ref makeInvokeId, 0, Int32.MaxValue);
+            return Interlocked.Increment(ref makeInvokeId) & Int32.MaxValue;
         }
 
         /// <summary>
@@ -717,7 +716,8 @@ namespace ValsaVex.Implementation
         { 
             None, 
             Normal, 
-            Administrator
+            Administrator,
+            LyncFrontEnd
         }
 
         private void SessionContextXml(ZALDETIXConsumer state, XElement xmlRoot)

@@ -521,6 +521,9 @@ namespace ZALDETIX.MPGW
             // Connected?
             if (state == MPGWConnection.MPGWConnectionState.Open)
             {
+                // Build the user list from the MPGW member list
+                RebuildAggregator();
+
                 // Start App Gateway poll timer
                 StartAppGatewayPollTimer();
             }
