@@ -24,7 +24,7 @@ if [ ! -f "$values" ]; then
 <value name="LyncPort" type="int">${LYNC_PORT:-6310}</value>
 <value name="LyncGRUU" type="string">sip:zaldetix@zaldetix.local;gruu;opaque=srvr:zaldetix</value>
 <value name="LyncSipRegisterChangeProfileId" type="int">70</value>
-<value name="ActiveDirectoryDomain" type="string">server=127.0.0.1:$ldap/dc=zaldetix,dc=local;user id=cn=admin,dc=zaldetix,dc=local;password=zaldetix-ldap</value>
+<value name="ActiveDirectoryDomain" type="string">server=127.0.0.1:$ldap;user id=cn=admin,dc=zaldetix,dc=local;password=secret</value>
 <value name="ActiveDirectoryOU" type="string-array">
 <string>OU=Sales,DC=zaldetix,DC=local</string>
 <string>OU=Support,DC=zaldetix,DC=local</string>
@@ -32,8 +32,18 @@ if [ ! -f "$values" ]; then
 </values>
 EOF
 fi
+store=/usr/share/.mono/certs
+if ! ls "$store/MY/"*.cer >/dev/null 2>&1; then
+  # Mono's X509Store(StoreLocation.LocalMachine) opens "MY", certmgr writes "My"
+  openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -days 3650 -keyout "$MONO_REGISTRY_PATH/lync.key" -out "$MONO_REGISTRY_PATH/lync.pem" 2>/dev/null
+  openssl pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass:zaldetix \
+    -in "$MONO_REGISTRY_PATH/lync.pem" -inkey "$MONO_REGISTRY_PATH/lync.key" -out "$MONO_REGISTRY_PATH/lync.pfx"
+  certmgr -add -c -m -p zaldetix My "$MONO_REGISTRY_PATH/lync.pfx" >/dev/null
+  mkdir -p "$store/MY"; cp "$store/My/"*.cer "$store/MY/"
+fi
 pids=()
-trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+trap 'kill "${pids[@]}" 2>/dev/null; "$here/ldap/stop-slapd.sh" "$MONO_REGISTRY_PATH/slapd" >/dev/null 2>&1 || true' EXIT
+"$here/ldap/start-slapd.sh" "$MONO_REGISTRY_PATH/slapd" "$ldap"
 console=$MONO_REGISTRY_PATH/mpgw.console
 rm -f "$console"; mkfifo "$console"; exec 3<>"$console"
 mono "$here/MPGW/bin/Debug/net48/MPGWStandIn.exe" "$here/MPGW/mpgw-data.xml" "$mpgw" <&3 &

@@ -1,12 +1,13 @@
 // Stand-in for System.DirectoryServices.AccountManagement (absent from Mono), written for ZALDETIX from the
-// calls in ActiveDirectoryExtractorLibrary.cs: query-by-example user search over LDAP through Mono's
-// System.DirectoryServices. Signatures follow the .NET Framework 4.8 assembly for the members used.
+// calls in ActiveDirectoryExtractorLibrary.cs: query-by-example search over LDAP (see Ldap.cs). Signatures
+// follow the .NET Framework 4.8 assembly for the members used; nothing else is there.
 // The example principal becomes an LDAP filter: object class from [DirectoryObjectClass], one term per
 // ExtensionSet value ("*" is a wildcard, "\x" a literal x), and Enabled as bit 2 (ACCOUNTDISABLE) of
 // userAccountControl. The search base is the context's container, else the server's naming context.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 
@@ -16,28 +17,11 @@ namespace System.DirectoryServices.AccountManagement
 
     public class PrincipalContext : IDisposable
     {
-        readonly string server, container, userName, password;
+        internal readonly string Server, Container, UserName, Password;
 
         public PrincipalContext(ContextType contextType, string name, string container, string userName, string password)
         {
-            server = name; this.container = container; this.userName = userName; this.password = password;
-        }
-
-        internal DirectoryEntry Entry(string dn) =>
-            new DirectoryEntry("LDAP://" + server + (string.IsNullOrEmpty(dn) ? "" : "/" + dn), userName, password);
-
-        // The container, or else the naming context the server announces in its root DSE.
-        internal string SearchBase()
-        {
-            if (!string.IsNullOrEmpty(container)) return container;
-            using (var root = Entry(null))
-            using (var s = new DirectorySearcher(root, "(objectClass=*)", new[] { "defaultNamingContext", "namingContexts" }, SearchScope.Base))
-            {
-                var r = s.FindOne();
-                foreach (var name in new[] { "defaultNamingContext", "namingContexts" })
-                    if (r != null && r.Properties.Contains(name)) return r.Properties[name][0].ToString();
-            }
-            throw new PrincipalOperationException("The server " + server + " announces no naming context.");
+            Server = name; Container = container; UserName = userName; Password = password;
         }
 
         public void Dispose() { }
@@ -62,7 +46,7 @@ namespace System.DirectoryServices.AccountManagement
 
         public object GetUnderlyingObject() => Entry ?? throw new InvalidOperationException("The principal has not been persisted.");
 
-        public virtual void Dispose() => Entry?.Dispose();
+        public virtual void Dispose() { }
     }
 
     public class AuthenticablePrincipal : Principal
@@ -97,28 +81,39 @@ namespace System.DirectoryServices.AccountManagement
         public PrincipalSearchResult<Principal> FindAll()
         {
             var q = QueryFilter ?? throw new InvalidOperationException("QueryFilter is not set.");
+            var c = q.Context;
             var oc = q.GetType().GetCustomAttributes(typeof(DirectoryObjectClassAttribute), true);
-            var f = new StringBuilder("(&(objectClass=")
-                .Append(oc.Length > 0 ? ((DirectoryObjectClassAttribute)oc[0]).ObjectClass : "user").Append(')');
+            var filter = new List<byte[]> { Ldap.Equal("objectClass", oc.Length > 0 ? ((DirectoryObjectClassAttribute)oc[0]).ObjectClass : "user") };
             foreach (var e in q.Extensions.Where(e => e.Value != null))
-                f.Append('(').Append(e.Key).Append('=').Append(Escape(e.Value.ToString())).Append(')');
+                filter.Add(Term(e.Key, e.Value.ToString()));
             if (q is AuthenticablePrincipal a && a.Enabled.HasValue)
-                f.Append(a.Enabled.Value ? "(!(userAccountControl:1.2.840.113556.1.4.803:=2))" : "(userAccountControl:1.2.840.113556.1.4.803:=2)");
-            f.Append(')');
+            {
+                var disabled = Ldap.Extensible("1.2.840.113556.1.4.803", "userAccountControl", "2");  // bitwise AND
+                filter.Add(a.Enabled.Value ? Ldap.Not(disabled) : disabled);
+            }
 
             var found = new List<Principal>();
             try
             {
-                using (var root = q.Context.Entry(q.Context.SearchBase()))
-                using (var s = new DirectorySearcher(root, f.ToString(), new[] { "objectClass" }, SearchScope.Subtree))
-                using (var results = s.FindAll())
-                    foreach (SearchResult r in results)
+                using (var ldap = new Ldap(c.Server, c.UserName, c.Password))
+                {
+                    var searchBase = c.Container;
+                    if (string.IsNullOrEmpty(searchBase))
                     {
-                        var p = (Principal)Activator.CreateInstance(q.GetType(), q.Context);
-                        p.Entry = r.GetDirectoryEntry();
-                        _ = p.Entry.Properties.Count;   // load now: Mono's entry shares the connection closed below
+                        var root = ldap.Search("", 0, Ldap.Present("objectClass"), "defaultNamingContext", "namingContexts").Single();
+                        searchBase = (root.Attributes.TryGetValue("defaultNamingContext", out var d) ? d : root.Attributes["namingContexts"])[0];
+                    }
+                    foreach (var r in ldap.Search(searchBase, 2, Ldap.And(filter)))
+                    {
+                        var p = (Principal)Activator.CreateInstance(q.GetType(), c);
+                        p.Entry = new DirectoryEntry("LDAP://" + c.Server + "/" + r.Dn, c.UserName, c.Password);
+                        // Mono: a "new" entry keeps the values given here instead of fetching them again
+                        typeof(DirectoryEntry).GetProperty("Nflag", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(p.Entry, true);
+                        foreach (var at in r.Attributes)
+                            p.Entry.Properties[at.Key].AddRange(at.Value.ToArray());
                         found.Add(p);
                     }
+                }
             }
             catch (Exception ex) when (!(ex is PrincipalException))
             {
@@ -127,19 +122,20 @@ namespace System.DirectoryServices.AccountManagement
             return new PrincipalSearchResult<Principal>(found);
         }
 
-        // "*" stays a wildcard, "\x" is a literal x; LDAP filter specials are escaped (RFC 4515).
-        static string Escape(string value)
+        // "*" alone: present; with "*" inside: substrings; else equality. "\x" is a literal x.
+        static byte[] Term(string attribute, string value)
         {
+            var pieces = new List<string>();
             var b = new StringBuilder();
             for (int i = 0; i < value.Length; i++)
             {
-                char c = value[i];
-                if (c == '\\' && i + 1 < value.Length) c = value[++i];
-                else if (c == '*') { b.Append(c); continue; }
-                if (c == '*' || c == '(' || c == ')' || c == '\\' || c == '\0') b.Append('\\').Append(((int)c).ToString("x2"));
-                else b.Append(c);
+                if (value[i] == '\\' && i + 1 < value.Length) b.Append(value[++i]);
+                else if (value[i] == '*') { pieces.Add(b.ToString()); b.Clear(); }
+                else b.Append(value[i]);
             }
-            return b.ToString();
+            pieces.Add(b.ToString());
+            if (pieces.Count == 1) return Ldap.Equal(attribute, pieces[0]);
+            return pieces.All(p => p.Length == 0) ? Ldap.Present(attribute) : Ldap.Substrings(attribute, pieces);
         }
 
         public virtual void Dispose() { }

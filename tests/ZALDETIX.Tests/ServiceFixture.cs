@@ -62,7 +62,8 @@ namespace ZALDETIX.Tests
         /// </summary>
         public void MPGWConsole(string command)
         {
-            File.AppendAllText(Path.Combine(RegistryPath, "mpgw.console"), command + "\n");
+            using (var fifo = new StreamWriter(new FileStream(Path.Combine(RegistryPath, "mpgw.console"), FileMode.Open, FileAccess.Write)))
+                fifo.Write(command + "\n");
         }
 
         /// <summary>
@@ -110,6 +111,19 @@ namespace ZALDETIX.Tests
             Assert.True(done.Wait(20000), "no answer to the login");
             Assert.Equal(expected, consumer.SessionState);
             return consumer;
+        }
+
+        /// <summary>
+        /// Wait until the condition holds
+        /// </summary>
+        public static void Until(Func<bool> condition, int seconds = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "condition not met in time");
+                Thread.Sleep(100);
+            }
         }
 
         /// <summary>
