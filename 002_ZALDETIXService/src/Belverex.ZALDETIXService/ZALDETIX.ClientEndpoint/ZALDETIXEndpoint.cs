@@ -942,12 +942,13 @@ namespace ZALDETIX.ClientEndpoint
                   var number1 = String.Format("+{0}", number);
                   var number1Humanreadning = String.Format("+{0}", StringExtensions.HumanReadning(number));
                   var number1Humanreadning2 = String.Format("+{0}", StringExtensions.HumanReadning2(number));
-                  sipAddress = activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1, s) ?? activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1Humanreadning, s);
-                  sipAddress = sipAddress ?? activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1Humanreadning2, s);
-                  if (sipAddress == null)
+                  var found = activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1, s) ?? activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1Humanreadning, s);
+                  found = found ?? activeDirectory.GetSipAddressByPhoneNumber(PhoneType.Mobile, number1Humanreadning2, s);
+                  if (found == null)
                      message.AppendFormat("- Not found in Active Directory OU:{1}{0}", Environment.NewLine, s);
                   else
                      message.AppendFormat("+ Found in Active Directory OU:{1}{0}", Environment.NewLine, s);
+                  sipAddress = sipAddress ?? found;
                }
                catch (System.DirectoryServices.AccountManagement.PrincipalOperationException pox)
                {

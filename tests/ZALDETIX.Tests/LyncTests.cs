@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Xml.Linq;
+using ValsaVex.Implementation;
+using Xunit;
+using static ValsaVex.Implementation.ZALDETIXConsumer;
+
+namespace ZALDETIX.Tests
+{
+    /// <summary>
+    /// The Lync and Active Directory jobs (S5, S12, L1-L3, P3, P10, P11, P18) against the UCMA stand-in and slapd
+    /// </summary>
+    [Collection("Service")]
+    public class LyncTests
+    {
+        private const string Sales = "OU=Sales,DC=zaldetix,DC=local";
+        private const string Support = "OU=Support,DC=zaldetix,DC=local";
+        private readonly ServiceFixture _service;
+
+        public LyncTests(ServiceFixture service)
+        {
+            _service = service;
+        }
+
+        [Fact]
+        public void Console_StopStartRebuildLync_FillsSipAddressesFromActiveDirectory()
+        {
+            _service.WaitFor(@"LyncAgg:Lync Aggregator Initialization: Port is 6310, GRUU:sip:zaldetix@zaldetix\.local;gruu;opaque=srvr:zaldetix");
+            var admin = ServiceFixture.Login(ZALDETIXSessionContext.Administrator, "root", "access");
+            var lookups = new BlockingCollection<string>();
+            admin.XAdminUnsolicitedActiveDirectoryStatusEvent += lookups.Add;
+            try
+            {
+                Assert.True(admin.XAdminContinuousUpdate(ContinuousUpdateRequestFlags.ActiveDirectoryStatus));
+                var mark = _service.Mark;
+                _service.Console("stop lync");
+                _service.WaitFor("LyncAgg:Lync Aggregator has stopped", mark: mark);
+                _service.Console("rebuild lync");
+                _service.Console("start lync");
+                _service.WaitFor("LyncAgg:Lync Aggregator has started", mark: mark);
+                Assert.Empty(lookups); // no platform, no rebuild
+                _service.Console("rebuild lync");
+                ServiceFixture.Until(() => lookups.Contains("Found SIP [sip:carl@zaldetix.local] for mobile [4520000003] in this OU"));
+                Assert.Contains("Found SIP [sip:anna@zaldetix.local] for mobile [4520000001] in this OU", lookups);
+                Assert.DoesNotContain(lookups, l => l.Contains("4520000005")); // disabled account
+                mark = _service.Mark;
+                _service.Console("list users");
+                _service.WaitFor(@"^N:4520000001 - S:.* - L:sip:anna@zaldetix\.local$", mark: mark);
+            }
+            finally
+            {
+                _service.Console("start lync");
+                admin.Stop();
+            }
+        }
+
+        [Fact]
+        public void StateChange_PublishesBusyAndDeletesIdlePresence_NothingWithoutSipAddress()
+        {
+            var admin = ServiceFixture.Login(ZALDETIXSessionContext.Administrator, "root", "access");
+            var lync = new BlockingCollection<string>();
+            MPGWUserStatus.UserInformation anna = null;
+            admin.XAdminUnsolicitedLyncStatusEvent += (sip, message) => lync.Add(sip + " " + message);
+            admin.XAdminUnsolicitedUserStatusEvent += status => anna = status.Users.FirstOrDefault(u => u.Number == "4520000001") ?? anna;
+            try
+            {
+                Assert.True(admin.XAdminContinuousUpdate(ContinuousUpdateRequestFlags.LyncStatus | ContinuousUpdateRequestFlags.UserStatus));
+                var mark = _service.Mark;
+                _service.Console("busy 4520000001");
+                ServiceFixture.Until(() => lync.Contains("sip:anna@zaldetix.local Presence published - Mobile busy:4520000001"));
+                ServiceFixture.Until(() => admin.XAdminSnapshotContinuousUpdate(ContinuousUpdateRequestFlags.UserStatus)
+                    && anna != null && anna.LyncMobilePresencePublish && anna.LyncUserSIPUri == "anna@zaldetix.local");
+                // dorte has no SIP address: nothing published; her changes pass the queue before anna's idle
+                _service.Console("busy 4520000004");
+                _service.Console("idle 4520000004");
+                _service.Console("idle 4520000001");
+                ServiceFixture.Until(() => lync.Contains("sip:anna@zaldetix.local Presence deleted - Mobile idle:4520000001"));
+                _service.Console("list users");
+                _service.WaitFor(@"^N:4520000004 - S:Idle\(.*\) - L:$", mark: mark);
+                Assert.DoesNotContain(lync, l => l.Contains("4520000004"));
+            }
+            finally
+            {
+                admin.Stop();
+            }
+        }
+
+        [Fact]
+        public void AdminActiveDirectoryLookup_ByNumberAndOU_WithTheConnectionStringStoredEncrypted()
+        {
+            ServiceFixture.Until(() => ActiveDirectoryDomainValue().StartsWith("*!*"), 30);
+            Assert.DoesNotContain("secret", ActiveDirectoryDomainValue());
+            var admin = ServiceFixture.Login(ZALDETIXSessionContext.Administrator, "root", "access");
+            try
+            {
+                var found = admin.XAdminTestConfigurationActiveDirectoryLookup("+4520000001", new[] { Sales });
+                Assert.True(found.Item1, found.Item2);
+                Assert.Contains("SIP address is sip:anna@zaldetix.local", found.Item2);
+                Assert.False(admin.XAdminTestConfigurationActiveDirectoryLookup("4520000001", new[] { Support }).Item1);
+                // the admin's TestOrganisationUnitView sends all OUs: found in one is found
+                found = admin.XAdminTestConfigurationActiveDirectoryLookup("4520000001", new[] { Sales, Support });
+                Assert.True(found.Item1, found.Item2);
+                // disabled account, ActiveDirectorySearchOnlyEnabledUsers is 1 by default
+                Assert.False(admin.XAdminTestConfigurationActiveDirectoryLookup("4520000005", new[] { Support }).Item1);
+                found = admin.XAdminTestConfigurationActiveDirectoryLookup("4520000003", null);
+                Assert.True(found.Item1, found.Item2);
+                Assert.Contains("SIP address is sip:carl@zaldetix.local", found.Item2);
+            }
+            finally
+            {
+                admin.Stop();
+            }
+        }
+
+        [Fact]
+        public void AdminLyncCertificateCheck_FoundAndNotFound()
+        {
+            var admin = ServiceFixture.Login(ZALDETIXSessionContext.Administrator, "root", "access");
+            var store = "/usr/share/.mono/certs/MY";
+            var certificates = Directory.GetFiles(store, "*.cer");
+            try
+            {
+                Assert.True(admin.XAdminTestConfigurationLyncCertificateCheck().Item1);
+                foreach (var file in certificates)
+                    File.Move(file, file + ".hidden");
+                Assert.Equal(Tuple.Create(false, "Not found"), admin.XAdminTestConfigurationLyncCertificateCheck());
+            }
+            finally
+            {
+                foreach (var file in certificates.Where(f => File.Exists(f + ".hidden")))
+                    File.Move(file + ".hidden", file);
+                admin.Stop();
+            }
+        }
+
+        [Fact]
+        public void LyncFrontEnd_LogsIn_ListsSipAddresses_AndSipRegisterSwitchesProfileWithAnSMS()
+        {
+            using (var wrong = new LyncFrontEnd("wrong"))
+                Assert.Equal("AuthenticationFailed", (string)wrong.Authenticated.Element("Result"));
+            using (var frontEnd = new LyncFrontEnd("LYNCFRONTEND_LOGIN_WORD_PLACEHOLDER"))
+            {
+                Assert.Equal("AuthenticationPassed", (string)frontEnd.Authenticated.Element("Result"));
+
+                // OneNumber users with a SIP address: carl, not anna (OneNumberMobileOptionalANumber)
+                var list = frontEnd.Request(new XElement("SipAddressListRequest"), "SipAddressListResponse");
+                Assert.True((bool)list.Element("Result"));
+                Assert.Equal(new[] { "sip:carl@zaldetix.local" }, list.Elements("SipAddress").Select(s => (string)s.Attribute("uri")).ToArray());
+                Assert.True((bool)frontEnd.Request(new XElement("ContinuousUpdateSipAddressListRequest"), "ContinuousUpdateSipAddressResponse").Element("Result"));
+
+                var carl = ServiceFixture.Login(ZALDETIXSessionContext.Normal, "4520000003", null);
+                try
+                {
+                    var mark = _service.Mark;
+                    frontEnd.Send(new XElement("UnsolicitedSipRegister",
+                        new XElement("SipAddress", new XAttribute("uri", "sip:carl@zaldetix.local"), new XAttribute("endpointType", "Mobile"))));
+                    _service.WaitFor("appgateway member 4520000003: profileId=70", mark: mark);
+                    _service.WaitFor("sendSMS 4520000003 -> 4520000003: transactionID", mark: mark);
+                    ServiceFixture.Until(() => carl.CurrentProfileId == "70");
+                }
+                finally
+                {
+                    carl.SetProfileId("1");
+                    carl.Stop();
+                }
+            }
+        }
+
+        private string ActiveDirectoryDomainValue()
+        {
+            var values = XDocument.Parse(File.ReadAllText(_service.Values));
+            return (string)values.Root.Elements("value").Single(v => (string)v.Attribute("name") == "ActiveDirectoryDomain");
+        }
+
+        /// <summary>
+        /// A Lync front end session: raw ZALDETIXMessage over TCP (ZALDETIXConsumer has no lyncfrontend context)
+        /// </summary>
+        private sealed class LyncFrontEnd : IDisposable
+        {
+            private readonly TcpClient _client = new TcpClient("127.0.0.1", ServiceFixture.Port);
+            private readonly StringBuilder _received = new StringBuilder();
+            private int _invokeId;
+
+            public readonly XElement Authenticated;
+
+            public LyncFrontEnd(string loginWord)
+            {
+                _client.ReceiveTimeout = 20000;
+                Receive("AuthenticationInformation");
+                Send(new XElement("AuthenticationRequest",
+                    new XElement("KeepAlive", 45), new XElement("Context", "LyncFrontEnd"),
+                    new XElement("ApplicationName", "ZALDETIX.Tests"), new XElement("ApplicationVersion", "1.0"),
+                    new XElement("LoginName", "lyncfrontend"), new XElement("LoginWord", loginWord)), "session");
+                Authenticated = Receive("AuthenticationResponse");
+            }
+
+            public void Send(XElement body, string context = "lyncfrontend")
+            {
+                var message = new XElement("ZALDETIXMessage", new XAttribute("version", 1), new XAttribute("context", context),
+                    new XAttribute("invokeId", ++_invokeId), body);
+                var data = Encoding.UTF8.GetBytes(message.ToString(SaveOptions.DisableFormatting));
+                _client.GetStream().Write(data, 0, data.Length);
+            }
+
+            public XElement Request(XElement body, string response)
+            {
+                Send(body);
+                return Receive(response);
+            }
+
+            /// <summary>
+            /// The next message whose element is named so, others skipped
+            /// </summary>
+            private XElement Receive(string name)
+            {
+                const string end = "</ZALDETIXMessage>";
+                var buffer = new byte[8192];
+                while (true)
+                {
+                    var text = _received.ToString();
+                    var at = text.IndexOf(end, StringComparison.Ordinal);
+                    if (at >= 0)
+                    {
+                        _received.Remove(0, at + end.Length);
+                        var element = XElement.Parse(text.Substring(0, at + end.Length)).Elements().First();
+                        if (element.Name.LocalName == name)
+                            return element;
+                        continue;
+                    }
+                    var read = _client.GetStream().Read(buffer, 0, buffer.Length);
+                    Assert.True(read > 0, "connection closed before " + name);
+                    _received.Append(Encoding.UTF8.GetString(buffer, 0, read));
+                }
+            }
+
+            public void Dispose()
+            {
+                _client.Close();
+            }
+        }
+    }
+}
