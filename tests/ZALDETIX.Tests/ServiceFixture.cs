@@ -45,7 +45,7 @@ namespace ZALDETIX.Tests
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) { _output.Add(e.Data); Monitor.PulseAll(_output); } };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
-            WaitFor("Connection state is Open", 60);
+            WaitFor("Monitor started for", 60);
         }
 
         /// <summary>
