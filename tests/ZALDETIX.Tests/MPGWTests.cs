@@ -109,11 +109,11 @@ namespace ZALDETIX.Tests
             _service.Console("stop mpgw");
             _service.WaitFor("Connection state is Closed", mark: mark);
             _service.Console("start mpgw");
-            _service.WaitFor("Connection state is Open", mark: mark);
+            _service.WaitFor("Monitor started for", mark: mark);
             mark = _service.Mark;
             _service.Console("reconnect mpgw");
             _service.WaitFor("Connection state is Closed", mark: mark);
-            _service.WaitFor("Connection state is Open", mark: mark);
+            _service.WaitFor("Monitor started for", mark: mark);
             mark = _service.Mark;
             _service.Console("rebuild mpgw");
             _service.WaitFor("Get all numbers for PNI", mark: mark);

@@ -12,16 +12,20 @@ namespace ZALDETIX
 
         private const string RegistryBase = @"SOFTWARE\Belverex\ZALDETIX";
 
+        // Mono's registry (UnixRegistryApi) is not thread-safe: opening and closing keys from several threads
+        // loses values or throws "marked for deletion"; every access goes through this lock
+        private static readonly object SyncRoot = new object();
+
         public string LoggingPath
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (string)rk.GetValue("LoggingPath", @"\ProgramData\Belverex\ZALDETIX\Logging");
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("LoggingPath", value, RegistryValueKind.String);
             }
         }
@@ -30,12 +34,12 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (string)rk.GetValue("HelpUrl", string.Empty);
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("HelpUrl", value, RegistryValueKind.String);
             }
         }
@@ -43,12 +47,12 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (string)rk.GetValue("LyncSipRegisterProfileChangeText", "Din profil er automatisk skiftet til: \"OneNumber er slået fra\". Skift manuelt tilbage til \"DoubleRing Lync/mobil\", når du logger af din Lync Mobile klient.\r\nVh. Belverex");
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("LyncSipRegisterProfileChangeText", value, RegistryValueKind.String);
             }
         }
@@ -56,12 +60,12 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (int)rk.GetValue("LyncSipRegisterChangeProfileId", 0);
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("LyncSipRegisterChangeProfileId", value, RegistryValueKind.DWord);
             }
         }
@@ -70,12 +74,12 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (string)rk.GetValue("Click2DialHotKey", "Ctrl+Q");
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("Click2DialHotKey", value, RegistryValueKind.String);
             }
         }
@@ -83,12 +87,12 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (string)rk.GetValue("Click2SMSHotKey", "Ctrl+W");
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("Click2SMSHotKey", value, RegistryValueKind.String);
             }
         }
@@ -97,7 +101,7 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                 {
                     var val = (int)rk.GetValue("AppGatewayPollDelay", 300);
                     return val < 10 ? 20 : val;
@@ -105,7 +109,7 @@ namespace ZALDETIX
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                 {
                     var val = value < 10 ? 20 : value;
                     rk.SetValue("AppGatewayPollDelay", val, RegistryValueKind.DWord);
@@ -116,12 +120,12 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (string)rk.GetValue("StatusplanSettings", string.Empty);
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("StatusplanSettings", value, RegistryValueKind.String);
             }
         }
@@ -129,12 +133,12 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (string)rk.GetValue("AppGatewayUrl", string.Empty);
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("AppGatewayUrl", value, RegistryValueKind.String);
             }
         }
@@ -142,12 +146,12 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (string)rk.GetValue("StatusplanUrl", string.Empty);
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("StatusplanUrl", value, RegistryValueKind.String);
             }
         }
@@ -156,26 +160,26 @@ namespace ZALDETIX
         {
             get
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     return (int)rk.GetValue("ZALDETIXEndpointPort", 5310);
             }
             set
             {
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     rk.SetValue("ZALDETIXEndpointPort", value, RegistryValueKind.DWord);
             }
         }
 
-        public bool LyncEnabled { get { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (int)rk.GetValue("LyncEnabled", 0) > 0; } set { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("LyncEnabled", value ? 1 : 0, RegistryValueKind.DWord); } }
-        public int LyncPort { get { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (int)rk.GetValue("LyncPort", 6310); } set { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("LyncPort", value, RegistryValueKind.DWord); } }
-        public string LyncGruu { get { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (string)rk.GetValue("LyncGRUU", string.Empty); } set { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("LyncGRUU", value, RegistryValueKind.String); } }
+        public bool LyncEnabled { get { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (int)rk.GetValue("LyncEnabled", 0) > 0; } set { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("LyncEnabled", value ? 1 : 0, RegistryValueKind.DWord); } }
+        public int LyncPort { get { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (int)rk.GetValue("LyncPort", 6310); } set { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("LyncPort", value, RegistryValueKind.DWord); } }
+        public string LyncGruu { get { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (string)rk.GetValue("LyncGRUU", string.Empty); } set { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("LyncGRUU", value, RegistryValueKind.String); } }
 
         public string ActiveDirectoryDomain
         {
             get
             { 
                 string value;
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                     value = (string)rk.GetValue("ActiveDirectoryDomain", string.Empty);
                 if (string.IsNullOrWhiteSpace(value))
                     return value;
@@ -188,20 +192,20 @@ namespace ZALDETIX
                     catch (Exception)
                     {
                         value = string.Empty;
-                        using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                        lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                             rk.SetValue("ActiveDirectoryDomain", string.Empty, RegistryValueKind.String);
                     }
                 } else {
                     var encryptedvalue = "*!*" + EncryptStringAes.EncryptString(value, Environment.MachineName + "<ENCRYPTION_KEY_SUFFIX>");
-                    using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
+                    lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase))
                         rk.SetValue("ActiveDirectoryDomain", encryptedvalue, RegistryValueKind.String);
                 }
                 return value ?? string.Empty; 
             }
-            set { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("ActiveDirectoryDomain", value, RegistryValueKind.String); }
+            set { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("ActiveDirectoryDomain", value, RegistryValueKind.String); }
         }
-        public string[] ActiveDirectoryOUs { get { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (string[])rk.GetValue("ActiveDirectoryOU", new string[] { }); } set { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("ActiveDirectoryOU", value, RegistryValueKind.MultiString); } }
-        public int ActiveDirectoryReevaluateSipUri { get { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (int)rk.GetValue("ActiveDirectoryReevaluateSipUri", 24 * 60 * 60); } set { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("ActiveDirectoryReevaluateSipUri", value, RegistryValueKind.DWord); } }
-        public bool ActiveDirectorySearchOnlyEnabledUsers { get { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (int)rk.GetValue("ActiveDirectorySearchOnlyEnabledUsers", 1) > 0; } set { using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("ActiveDirectorySearchOnlyEnabledUsers", value ? 1 : 0, RegistryValueKind.DWord); } }
+        public string[] ActiveDirectoryOUs { get { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (string[])rk.GetValue("ActiveDirectoryOU", new string[] { }); } set { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("ActiveDirectoryOU", value, RegistryValueKind.MultiString); } }
+        public int ActiveDirectoryReevaluateSipUri { get { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (int)rk.GetValue("ActiveDirectoryReevaluateSipUri", 24 * 60 * 60); } set { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("ActiveDirectoryReevaluateSipUri", value, RegistryValueKind.DWord); } }
+        public bool ActiveDirectorySearchOnlyEnabledUsers { get { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) return (int)rk.GetValue("ActiveDirectorySearchOnlyEnabledUsers", 1) > 0; } set { lock (SyncRoot) using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(RegistryBase)) rk.SetValue("ActiveDirectorySearchOnlyEnabledUsers", value ? 1 : 0, RegistryValueKind.DWord); } }
     }
 }

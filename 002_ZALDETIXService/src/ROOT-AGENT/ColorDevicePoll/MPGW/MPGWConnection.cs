@@ -433,7 +433,6 @@ namespace ZALDETIX.MPGW
             var number = (string)mpgwEvent.Attribute("number");
             foreach (var xmlEvent in mpgwEvent.Elements())
             {
-                ToTrace(TraceLevel.Verbose, "Event " + xmlEvent.Name.LocalName + " for " + number);
                 switch (xmlEvent.Name.LocalName)
                 {
                     case "SMSDeliveryReceiptEvent":
@@ -455,6 +454,7 @@ namespace ZALDETIX.MPGW
                         OnUnsolicitedEvent(number, xmlEvent);
                         break;
                 }
+                ToTrace(TraceLevel.Verbose, "Event " + xmlEvent.Name.LocalName + " for " + number);
             }
         }
 
