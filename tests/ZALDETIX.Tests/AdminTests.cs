@@ -5,9 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Text;
 using System.Xml.Linq;
 using ValsaVex.Common;
 using ValsaVex.Implementation;
@@ -204,29 +202,9 @@ namespace ZALDETIX.Tests
         public void AdminLogin_WrongWordOrNotFromLoopback_IsRefused()
         {
             ServiceFixture.Login(ZALDETIXSessionContext.Administrator, "root", "wrong", ZALDETIXSessionState.AuthenticationFailed).Stop();
-            var address = NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses).Select(a => a.Address)
-                .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
-            if (address == null)
-                return; // no non-loopback address on this machine
-            var remote = new ZALDETIXConsumer();
-            var done = new System.Threading.ManualResetEventSlim();
-            remote.SessionStateChanged += state =>
-            {
-                if (state.SessionState == ZALDETIXSessionState.AuthenticationInformation)
-                    remote.BeginAuthentication(ZALDETIXSessionContext.Administrator, "ZALDETIX.Tests", "root", "access", 45);
-                else if (state.SessionState != ZALDETIXSessionState.AuthenticationSent)
-                    done.Set();
-            };
-            remote.Start(address.ToString(), ServiceFixture.Port, false);
-            try
-            {
-                Assert.True(done.Wait(20000), "no answer to the login from " + address);
-                Assert.Equal(ZALDETIXSessionState.AuthenticationFailed, remote.SessionState);
-            }
-            finally
-            {
-                remote.Stop();
-            }
+            // from 127.0.0.2: on this machine, but not the loopback address the service accepts administrators from
+            using (var remote = new RawSession(new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0))))
+                Assert.Equal("AuthenticationFailed", (string)remote.Login("Administrator", "root", "access").Element("Result"));
         }
 
         [Fact]
@@ -244,14 +222,9 @@ namespace ZALDETIX.Tests
         [Fact]
         public void SilentSession_IsTerminatedAfterTwoUnansweredKeepAlives()
         {
-            using (var client = new TcpClient("127.0.0.1", ServiceFixture.Port) { ReceiveTimeout = 30000 })
+            using (var session = new RawSession(new TcpClient()))
             {
-                var session = new RawSession(client.GetStream());
-                Assert.Equal("AuthenticationInformation", session.Next().Name.LocalName);
-                session.Send("<ZALDETIXMessage version=\"1\" context=\"session\" invokeId=\"1\"><AuthenticationRequest><KeepAlive>11</KeepAlive>" +
-                             "<Context>Administrator</Context><ApplicationName>ZALDETIX.Tests</ApplicationName><ApplicationVersion>1</ApplicationVersion>" +
-                             "<LoginName>root</LoginName><LoginWord>access</LoginWord></AuthenticationRequest></ZALDETIXMessage>");
-                Assert.Equal("AuthenticationPassed", (string)session.Next().Element("Result"));
+                Assert.Equal("AuthenticationPassed", (string)session.Login("Administrator", "root", "access", 11).Element("Result"));
                 Assert.Equal("KeepAliveRequest", session.Next().Name.LocalName);
                 Assert.Equal("KeepAliveRequest", session.Next().Name.LocalName);
                 var terminate = session.Next();
@@ -353,46 +326,6 @@ namespace ZALDETIX.Tests
             public void Dispose()
             {
                 Consumer.Stop();
-            }
-        }
-
-        /// <summary>
-        /// A raw TCP client of the <ZALDETIXMessage> protocol that answers nothing on its own
-        /// </summary>
-        private sealed class RawSession
-        {
-            private const string EndTag = "</ZALDETIXMessage>";
-            private readonly NetworkStream _stream;
-            private readonly StringBuilder _received = new StringBuilder();
-
-            public RawSession(NetworkStream stream)
-            {
-                _stream = stream;
-            }
-
-            public void Send(string message)
-            {
-                var data = Encoding.UTF8.GetBytes(message);
-                _stream.Write(data, 0, data.Length);
-            }
-
-            /// <summary>
-            /// The body of the next message, null when the service closed the connection
-            /// </summary>
-            public XElement Next()
-            {
-                var buffer = new byte[16384];
-                int end;
-                while ((end = _received.ToString().IndexOf(EndTag, StringComparison.Ordinal)) < 0)
-                {
-                    var read = _stream.Read(buffer, 0, buffer.Length);
-                    if (read == 0)
-                        return null;
-                    _received.Append(Encoding.UTF8.GetString(buffer, 0, read));
-                }
-                var message = XElement.Parse(_received.ToString(0, end + EndTag.Length));
-                _received.Remove(0, end + EndTag.Length);
-                return message.Elements().First();
             }
         }
     }

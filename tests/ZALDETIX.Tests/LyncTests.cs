@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Text;
 using System.Xml.Linq;
 using ValsaVex.Implementation;
 using Xunit;
@@ -140,11 +139,11 @@ namespace ZALDETIX.Tests
         [Fact]
         public void LyncFrontEnd_LogsIn_ListsSipAddresses_AndSipRegisterSwitchesProfileWithAnSMS()
         {
-            using (var wrong = new LyncFrontEnd("wrong"))
-                Assert.Equal("AuthenticationFailed", (string)wrong.Authenticated.Element("Result"));
-            using (var frontEnd = new LyncFrontEnd("LYNCFRONTEND_LOGIN_WORD_PLACEHOLDER"))
+            using (var wrong = new RawSession(new TcpClient()))
+                Assert.Equal("AuthenticationFailed", (string)wrong.Login("LyncFrontEnd", "lyncfrontend", "wrong").Element("Result"));
+            using (var frontEnd = new RawSession(new TcpClient()))
             {
-                Assert.Equal("AuthenticationPassed", (string)frontEnd.Authenticated.Element("Result"));
+                Assert.Equal("AuthenticationPassed", (string)frontEnd.Login("LyncFrontEnd", "lyncfrontend", "LYNCFRONTEND_LOGIN_WORD_PLACEHOLDER").Element("Result"));
 
                 // OneNumber users with a SIP address: carl, not anna (OneNumberMobileOptionalANumber)
                 var list = frontEnd.Request(new XElement("SipAddressListRequest"), "SipAddressListResponse");
@@ -174,73 +173,6 @@ namespace ZALDETIX.Tests
         {
             var values = XDocument.Parse(File.ReadAllText(_service.Values));
             return (string)values.Root.Elements("value").Single(v => (string)v.Attribute("name") == "ActiveDirectoryDomain");
-        }
-
-        /// <summary>
-        /// A Lync front end session: raw ZALDETIXMessage over TCP (ZALDETIXConsumer has no lyncfrontend context)
-        /// </summary>
-        private sealed class LyncFrontEnd : IDisposable
-        {
-            private readonly TcpClient _client = new TcpClient("127.0.0.1", ServiceFixture.Port);
-            private readonly StringBuilder _received = new StringBuilder();
-            private int _invokeId;
-
-            public readonly XElement Authenticated;
-
-            public LyncFrontEnd(string loginWord)
-            {
-                _client.ReceiveTimeout = 20000;
-                Receive("AuthenticationInformation");
-                Send(new XElement("AuthenticationRequest",
-                    new XElement("KeepAlive", 45), new XElement("Context", "LyncFrontEnd"),
-                    new XElement("ApplicationName", "ZALDETIX.Tests"), new XElement("ApplicationVersion", "1.0"),
-                    new XElement("LoginName", "lyncfrontend"), new XElement("LoginWord", loginWord)), "session");
-                Authenticated = Receive("AuthenticationResponse");
-            }
-
-            public void Send(XElement body, string context = "lyncfrontend")
-            {
-                var message = new XElement("ZALDETIXMessage", new XAttribute("version", 1), new XAttribute("context", context),
-                    new XAttribute("invokeId", ++_invokeId), body);
-                var data = Encoding.UTF8.GetBytes(message.ToString(SaveOptions.DisableFormatting));
-                _client.GetStream().Write(data, 0, data.Length);
-            }
-
-            public XElement Request(XElement body, string response)
-            {
-                Send(body);
-                return Receive(response);
-            }
-
-            /// <summary>
-            /// The next message whose element is named so, others skipped
-            /// </summary>
-            private XElement Receive(string name)
-            {
-                const string end = "</ZALDETIXMessage>";
-                var buffer = new byte[8192];
-                while (true)
-                {
-                    var text = _received.ToString();
-                    var at = text.IndexOf(end, StringComparison.Ordinal);
-                    if (at >= 0)
-                    {
-                        _received.Remove(0, at + end.Length);
-                        var element = XElement.Parse(text.Substring(0, at + end.Length)).Elements().First();
-                        if (element.Name.LocalName == name)
-                            return element;
-                        continue;
-                    }
-                    var read = _client.GetStream().Read(buffer, 0, buffer.Length);
-                    Assert.True(read > 0, "connection closed before " + name);
-                    _received.Append(Encoding.UTF8.GetString(buffer, 0, read));
-                }
-            }
-
-            public void Dispose()
-            {
-                _client.Close();
-            }
         }
     }
 }
