@@ -88,6 +88,23 @@ namespace ZALDETIX.Tests
         }
 
         [Fact]
+        public void AppGatewayPollFails_LogsInAgain()
+        {
+            var mark = _service.Mark;
+            _service.MPGWConsole("expire");
+            _service.WaitFor("Logged in to App Gateway", 30, mark);
+        }
+
+        [Fact]
+        public void EventChannelBroken_ReconnectsAndMonitorsAgain()
+        {
+            var mark = _service.Mark;
+            _service.MPGWConsole("drop");
+            _service.WaitFor("Connection state is Broken", mark: mark);
+            _service.WaitFor("Monitor started for", 60, mark);
+        }
+
+        [Fact]
         public void LineOutOfServiceAndBack_DetachedThenIdle()
         {
             var mark = _service.Mark;
