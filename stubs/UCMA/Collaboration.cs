@@ -79,14 +79,11 @@ namespace Microsoft.Rtc.Collaboration
     {
         public ServerPlatformSettings(string applicationUserAgent, string localhost, int port, string gruu, X509Certificate2 certificate)
         {
-            if (string.IsNullOrWhiteSpace(applicationUserAgent)) throw new ArgumentException("The application user agent is empty.", nameof(applicationUserAgent));
-            if (string.IsNullOrWhiteSpace(localhost)) throw new ArgumentException("The local host name is empty.", nameof(localhost));
-            if (port <= 0 || port > 65535) throw new ArgumentOutOfRangeException(nameof(port), port, "The port must be 1 to 65535.");
             ApplicationUserAgent = applicationUserAgent;
             Localhost = localhost;
             Port = port;
             Gruu = gruu ?? string.Empty;
-            Certificate = certificate ?? throw new ArgumentNullException(nameof(certificate));
+            Certificate = certificate;
         }
 
         public bool DefaultAudioVideoProviderEnabled { get; set; } = true;
@@ -179,22 +176,15 @@ namespace Microsoft.Rtc.Collaboration
 
     public class UserEndpointSettings
     {
-        private int _maxRegisterRetries;
-
         public UserEndpointSettings(string ownerUri)
         {
-            if (string.IsNullOrWhiteSpace(ownerUri)) throw new ArgumentException("The owner URI is empty.", nameof(ownerUri));
             OwnerUri = ownerUri.Trim();
         }
 
         public bool AutomaticPresencePublicationEnabled { get; set; }
         public bool PublishingQoeMetricsDisabled { get; set; }
         public string EndpointUserAgent { get; set; }
-        public int MaxRegisterRetries
-        {
-            get => _maxRegisterRetries;
-            set => _maxRegisterRetries = value >= 0 ? value : throw new ArgumentOutOfRangeException(nameof(value), value, "Retries cannot be negative.");
-        }
+        public int MaxRegisterRetries { get; set; }
         public EndpointPresenceSettings Presence { get; } = new EndpointPresenceSettings();
 
         internal string OwnerUri { get; }
@@ -208,8 +198,7 @@ namespace Microsoft.Rtc.Collaboration
 
         public UserEndpoint(CollaborationPlatform platform, UserEndpointSettings settings)
         {
-            _platform = platform ?? throw new ArgumentNullException(nameof(platform));
-            if (settings == null) throw new ArgumentNullException(nameof(settings));
+            _platform = platform;
             OwnerUri = settings.OwnerUri;
             LocalOwnerPresence = new LocalOwnerPresence(this);
             PresenceServices = new PresenceServices(this);

@@ -18,9 +18,8 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
         public LocalizedString(int lcid, string value)
         {
-            if (lcid < 0) throw new ArgumentOutOfRangeException(nameof(lcid), lcid, "A culture id cannot be negative.");
             Lcid = lcid;
-            Value = value ?? throw new ArgumentNullException(nameof(value));
+            Value = value;
         }
 
         internal int Lcid { get; }
@@ -31,7 +30,6 @@ namespace Microsoft.Rtc.Collaboration.Presence
     {
         public PresenceActivity(LocalizedString[] customTokens)
         {
-            if (customTokens == null) throw new ArgumentNullException(nameof(customTokens));
             CustomTokens = (LocalizedString[])customTokens.Clone();
         }
 
@@ -39,8 +37,6 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
         public void SetAvailabilityRange(int minimum, int maximum)
         {
-            if (minimum < 0 || maximum < minimum)
-                throw new ArgumentOutOfRangeException(nameof(maximum), "The range " + minimum + ".." + maximum + " is not valid.");
             MinimumAvailability = minimum;
             MaximumAvailability = maximum;
             HasAvailabilityRange = true;
@@ -65,11 +61,6 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
         public PresenceState(int availability, PresenceActivity activity, PhoneCallType phoneCallType, string phoneLine) : base(CategoryName)
         {
-            if (availability < 0) throw new ArgumentOutOfRangeException(nameof(availability), availability, "Availability cannot be negative.");
-            if (activity != null && activity.HasAvailabilityRange
-                && (availability < activity.MinimumAvailability || availability > activity.MaximumAvailability))
-                throw new ArgumentOutOfRangeException(nameof(availability), availability,
-                    "Outside the activity's range " + activity.MinimumAvailability + ".." + activity.MaximumAvailability + ".");
             Availability = availability;
             Activity = activity;
             PhoneCallType = phoneCallType;
@@ -147,10 +138,7 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
         private static PresenceCategory[] Checked(IEnumerable<PresenceCategory> categories)
         {
-            if (categories == null) throw new ArgumentNullException(nameof(categories));
-            var list = categories.ToArray();
-            if (list.Length == 0 || list.Any(c => c == null)) throw new ArgumentException("Give one or more categories, none null.", nameof(categories));
-            return list;
+            return categories.ToArray();
         }
 
         private void Subscribe()
@@ -190,10 +178,7 @@ namespace Microsoft.Rtc.Collaboration.Presence
         public IAsyncResult BeginPresenceQuery(IEnumerable<string> targets, string[] categories, Action<RemotePresentityNotification> queryResultsCallback,
             AsyncCallback userCallback, object state)
         {
-            if (targets == null) throw new ArgumentNullException(nameof(targets));
-            if (categories == null) throw new ArgumentNullException(nameof(categories));
             var uris = targets.ToArray();
-            if (uris.Any(string.IsNullOrWhiteSpace)) throw new ArgumentException("A target SIP address is empty.", nameof(targets));
             bool wantsState = categories.Contains(PresenceState.CategoryName, StringComparer.OrdinalIgnoreCase);
             return Operation.Start(this, "PresenceQuery", () =>
             {
