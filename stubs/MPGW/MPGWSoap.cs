@@ -56,7 +56,7 @@ namespace ZALDETIX.Stubs.MPGW
             {
                 case "requestSystemStatus":
                     lock (_state.SyncRoot)
-                        return Response(CstaNs + "requestSystemStatusResponse", new XElement("systemStatus", _state.SystemStatus));
+                        return Response(CstaNs + "requestSystemStatusResponse", new XElement("systemStatus", "normal"));
                 case "monitorStartLine":
                 case "monitorStartVN":
                     var numbers = request.Elements().Where(e => e.Name.LocalName == "lines" || e.Name.LocalName == "vns")

@@ -48,7 +48,6 @@ namespace ZALDETIX.Stubs.MPGW
     {
         public readonly object SyncRoot = new object();
         public string UserId, Password, ApplicationId;
-        public string SystemStatus = "normal";
         public readonly List<Member> Members = new List<Member>();
         public readonly List<Profile> Profiles = new List<Profile>();
         public readonly Dictionary<string, Connection> Connections = new Dictionary<string, Connection>();
@@ -113,8 +112,6 @@ namespace ZALDETIX.Stubs.MPGW
         {
             lock (SyncRoot)
             {
-                if (SystemStatus != "normal")
-                    throw new FaultException(503, "System status is " + SystemStatus);
                 var member = FindMember(calling);
                 if (member == null)
                     throw new FaultException(404, "Calling device " + calling + " is not a member");

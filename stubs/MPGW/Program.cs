@@ -196,12 +196,6 @@ namespace ZALDETIX.Stubs.MPGW
                     Console.WriteLine(_state.SetOutOfService(argument, command == "out") ? "ok" : "unknown number " + argument);
                 else if (command == "hangup" && argument != null)
                     Console.WriteLine("{0} connection(s) cleared", _state.Hangup(argument));
-                else if (command == "status" && argument != null)
-                {
-                    lock (_state.SyncRoot)
-                        _state.SystemStatus = argument;
-                    Console.WriteLine("system status {0}", argument);
-                }
                 else if (command == "expire")
                 {
                     lock (_state.SyncRoot)
@@ -210,24 +204,9 @@ namespace ZALDETIX.Stubs.MPGW
                 }
                 else if (command == "drop")
                     Console.WriteLine("{0} event channel(s) dropped", _state.DropChannels());
-                else if (command == "list")
-                    List();
                 else
-                    Console.WriteLine("commands: out <number>, in <number>, hangup <number>, status <normal|disabled>, expire (App Gateway tokens),"
-                        + " drop (event channels), list, quit");
-            }
-        }
-
-        private static void List()
-        {
-            lock (_state.SyncRoot)
-            {
-                foreach (var m in _state.Members)
-                    Console.WriteLine("{0} {1} {2,-22} state {3} profile {4} cli {5}/{6}{7}{8}", m.Pni, m.Number, m.FirstName + " " + m.LastName,
-                        m.MemberState, m.ProfileId, m.CliOverrideNumber, m.CliOverrideNumberInOut,
-                        _state.MonitoredLines.Contains(m.Number) ? " line" : "", _state.MonitoredVNs.Contains(m.Number) ? " vn" : "");
-                Console.WriteLine("{0} call(s), {1} event channel(s), {2} token(s), system status {3}",
-                    _state.Connections.Count, _state.Channels.Count, _state.Tokens.Count, _state.SystemStatus);
+                    Console.WriteLine("commands: out <number>, in <number>, hangup <number>, expire (App Gateway tokens),"
+                        + " drop (event channels), quit");
             }
         }
     }
