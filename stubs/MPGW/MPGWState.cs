@@ -214,6 +214,21 @@ namespace ZALDETIX.Stubs.MPGW
         }
 
         /// <summary>
+        /// The member's products change (as on the MPGW portal), seen by later App Gateway GETs
+        /// </summary>
+        public bool SetProducts(string number, string[] products)
+        {
+            lock (SyncRoot)
+            {
+                var member = FindMember(number);
+                if (member == null)
+                    return false;
+                member.Products = products;
+                return true;
+            }
+        }
+
+        /// <summary>
         /// Queues an event on every open event channel when the number is monitored
         /// </summary>
         public void Emit(string number, XElement xmlEvent)

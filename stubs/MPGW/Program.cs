@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -196,6 +197,8 @@ namespace ZALDETIX.Stubs.MPGW
                     Console.WriteLine(_state.SetOutOfService(argument, command == "out") ? "ok" : "unknown number " + argument);
                 else if (command == "hangup" && argument != null)
                     Console.WriteLine("{0} connection(s) cleared", _state.Hangup(argument));
+                else if (command == "products" && argument != null)
+                    Console.WriteLine(_state.SetProducts(argument, words.Skip(2).ToArray()) ? "ok" : "unknown number " + argument);
                 else if (command == "expire")
                 {
                     lock (_state.SyncRoot)
@@ -205,7 +208,7 @@ namespace ZALDETIX.Stubs.MPGW
                 else if (command == "drop")
                     Console.WriteLine("{0} event channel(s) dropped", _state.DropChannels());
                 else
-                    Console.WriteLine("commands: out <number>, in <number>, hangup <number>, expire (App Gateway tokens),"
+                    Console.WriteLine("commands: out <number>, in <number>, hangup <number>, products <number> [product ...], expire (App Gateway tokens),"
                         + " drop (event channels), quit");
             }
         }

@@ -148,8 +148,19 @@ namespace ZALDETIX.Tests
                 // OneNumber users with a SIP address: carl, not anna (OneNumberMobileOptionalANumber)
                 var list = frontEnd.Request(new XElement("SipAddressListRequest"), "SipAddressListResponse");
                 Assert.True((bool)list.Element("Result"));
-                Assert.Equal(new[] { "sip:carl@zaldetix.local" }, list.Elements("SipAddress").Select(s => (string)s.Attribute("uri")).ToArray());
+                Assert.Equal(new[] { "sip:carl@zaldetix.local" }, SipAddresses(list));
                 Assert.True((bool)frontEnd.Request(new XElement("ContinuousUpdateSipAddressListRequest"), "ContinuousUpdateSipAddressResponse").Element("Result"));
+                // anna's product becomes OneNumber at the MPGW: the next App Gateway poll updates the list
+                _service.MPGWConsole("products 4520000001 ONENUMBER");
+                try
+                {
+                    Assert.Contains("sip:anna@zaldetix.local", SipAddresses(frontEnd.Receive("UnsolicitedSipAddressList")));
+                }
+                finally
+                {
+                    _service.MPGWConsole("products 4520000001 ONENUMBER_MOBILE OPTIONAL_ANUMBER");
+                    Assert.DoesNotContain("sip:anna@zaldetix.local", SipAddresses(frontEnd.Receive("UnsolicitedSipAddressList")));
+                }
 
                 var carl = ServiceFixture.Login(ZALDETIXSessionContext.Normal, "4520000003", null);
                 try
@@ -167,6 +178,11 @@ namespace ZALDETIX.Tests
                     carl.Stop();
                 }
             }
+        }
+
+        private static string[] SipAddresses(XElement list)
+        {
+            return list.Elements("SipAddress").Select(s => (string)s.Attribute("uri")).ToArray();
         }
 
         private string ActiveDirectoryDomainValue()
