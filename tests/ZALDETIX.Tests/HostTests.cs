@@ -100,7 +100,7 @@ namespace ZALDETIX.Tests
         /// <summary>
         /// What the endpoint sends first, "" when nothing listens
         /// </summary>
-        private static string Greeting(int port)
+        internal static string Greeting(int port)
         {
             try
             {

@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using Xunit;
 
 namespace ZALDETIX.Tests
@@ -20,12 +19,7 @@ namespace ZALDETIX.Tests
         public void StartedWithDashD_TheEndpointAnswersOnItsPort()
         {
             _service.WaitFor("Running as an application");
-            using (var client = new TcpClient("127.0.0.1", ServiceFixture.Port))
-            {
-                var buffer = new byte[4096];
-                var read = client.GetStream().Read(buffer, 0, buffer.Length);
-                Assert.Contains("<AuthenticationInformation>", System.Text.Encoding.UTF8.GetString(buffer, 0, read));
-            }
+            Assert.Contains("<AuthenticationInformation>", HostTests.Greeting(ServiceFixture.Port));
         }
 
         [Fact]
