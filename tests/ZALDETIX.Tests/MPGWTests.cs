@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
@@ -80,19 +79,20 @@ namespace ZALDETIX.Tests
             var user = ServiceFixture.Login(ZALDETIXSessionContext.Normal, "4520000001", null);
             Assert.True(user.SetMobileCLIOverride("1", "4570000001"));
             Assert.True(user.SetBoundCLIOverride("1", "4520000009"));
-            Func<bool> set = () =>
-            {
-                var cli = user.GetCLIOverride();
-                return (string)cli.Item2.Attribute("value") == "4570000001" && (string)cli.Item3.Attribute("value") == "4520000009";
-            };
             // A poll that read the members before the sets may still overwrite them once, the next one sets them again
-            ServiceFixture.Until(set);
+            ServiceFixture.Until(() =>
+            {
+                var now = user.GetCLIOverride();
+                return (string)now.Item2.Attribute("value") == "4570000001" && (string)now.Item3.Attribute("value") == "4520000009";
+            });
             // A poll that reads the members after the sets has ended when the next poll begins
             var mark = _service.Mark;
             _service.WaitFor("Get Statusplan\\+ Member informations", 30, mark);
             mark = _service.Mark;
             _service.WaitFor("Statusplan\\+ poll interval", 30, mark);
-            Assert.True(set());
+            var cli = user.GetCLIOverride();
+            Assert.Equal("4570000001", (string)cli.Item2.Attribute("value"));
+            Assert.Equal("4520000009", (string)cli.Item3.Attribute("value"));
         }
 
         [Fact]
