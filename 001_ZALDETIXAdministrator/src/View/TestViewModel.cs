@@ -127,8 +127,9 @@ namespace ValsaVex.ViewModel
 					return;
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				MessageBox.Show("Could not set state for " + SelectedUser.Number+" with reason: "+ex.Message, "Set state", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 
@@ -183,8 +184,9 @@ namespace ValsaVex.ViewModel
 					Application.Current.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("The SMS was not sent.", "Send SMS", MessageBoxButton.OK, MessageBoxImage.Error)));
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				Application.Current.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("The SMS was not sent. " + ex.Message, "Send SMS", MessageBoxButton.OK, MessageBoxImage.Error)));
 			}
 		}
 

@@ -223,10 +223,24 @@ namespace ValsaVex.ViewModel
                     lync,
                     ad
                 };
-            MainViewModel.ZALDETIXConnection.XBeginAdminSetConfiguration(confList.ToArray(), null, null);
+            MainViewModel.ZALDETIXConnection.XBeginAdminSetConfiguration(confList.ToArray(), SetConfigurationCallback, null);
             UpdateView();
+        }
 
-            MessageBox.Show("Configuration was saved.", "Configuration", MessageBoxButton.OK, MessageBoxImage.Information);
+        private void SetConfigurationCallback(IAsyncResult ar)
+        {
+            try
+            {
+                var response = MainViewModel.ZALDETIXConnection.XEndAdminSetConfiguration(ar);
+                if (response.Item1)
+                    MessageBox.Show("Configuration was saved.", "Configuration", MessageBoxButton.OK, MessageBoxImage.Information);
+                else
+                    MessageBox.Show("Configuration was not saved: " + response.Item2, "Configuration", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Configuration was not saved: " + ex.Message, "Configuration", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void ReadConfiguration()
@@ -286,6 +300,7 @@ namespace ValsaVex.ViewModel
             }
             catch (Exception ex)
             {
+                MessageBox.Show("Could not get the configuration: " + ex.Message, "Configuration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -105,7 +105,15 @@ namespace ValsaVex.ViewModel
             _working = true;
             MainViewModel.ZALDETIXConnection.XBeginAdminLogAndConfiguration(folderDialog.SelectedPath, ar =>
                 {
-                    var response = MainViewModel.ZALDETIXConnection.XEndAdminLogAndConfiguration(ar);
+                    Tuple<bool, string> response;
+                    try
+                    {
+                        response = MainViewModel.ZALDETIXConnection.XEndAdminLogAndConfiguration(ar);
+                    }
+                    catch (Exception ex)
+                    {
+                        response = new Tuple<bool, string>(false, ex.Message);
+                    }
                     var succes = response.Item1;
                     var message = response.Item2;
                     if (succes)

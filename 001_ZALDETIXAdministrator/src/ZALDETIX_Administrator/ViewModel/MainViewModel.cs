@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Windows;
 using ValsaVex.Common;
 using ValsaVex.Framework;
@@ -36,7 +37,7 @@ namespace ValsaVex.ViewModel
         {
             if (state.SessionState == ZALDETIXSessionState.AuthenticationInformation)
             {
-                ZALDETIXConnection.BeginAuthentication(ZALDETIXSessionContext.Administrator, ApplicationSettings.Title, "root", "access", 45);
+                ZALDETIXConnection.BeginAuthentication(ZALDETIXSessionContext.Administrator, ApplicationSettings.Title, ConfigurationManager.AppSettings["AdministratorLoginName"], ConfigurationManager.AppSettings["AdministratorLoginWord"], 45);
             }
 
             if (state.SessionContext == ZALDETIXSessionContext.Administrator &&
@@ -61,6 +62,7 @@ namespace ValsaVex.ViewModel
             }
             catch (Exception ex)
             {
+                MessageBox.Show("Could not get the configuration: " + ex.Message, "Configuration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

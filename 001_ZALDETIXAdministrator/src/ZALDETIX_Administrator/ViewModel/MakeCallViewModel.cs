@@ -69,6 +69,8 @@ namespace ValsaVex.ViewModel
             }
             catch (Exception ex)
             {
+                MessageBox.Show("Something bad happened. The phone will not call. " + ex.Message,
+                                "Make call", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -94,9 +94,9 @@ namespace ValsaVex.ViewModel
                     MessageBox.Show("Could not set state for " + MobileNumber + " with reason: " + message, "Set state", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                MessageBox.Show("Could not set state for " + MobileNumber + " with reason: " + ex.Message, "Set state", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -62,6 +62,7 @@ namespace ValsaVex.Implementation
         private NetworkStream clientStream = null; // initialized in ConnectCallBack()
         private byte[] netStreamBuffer = null; // initialized in ConnectCallBack()
         private StringBuilder netStreamBufferReceiver = null; // initialized in ConnectCallBack()
+        private Decoder netStreamDecoder = null; // initialized in ConnectCallBack()
         private Timer watchdogTimer = null;
         private readonly string ZALDETIXMessageEndTag = "</ZALDETIXMessage>";
         private ConcurrentDictionary<int, OutstandingZALDETIXRequest> outstandingZALDETIXRequests = new ConcurrentDictionary<int, OutstandingZALDETIXRequest>();
@@ -89,8 +90,7 @@ namespace ValsaVex.Implementation
         /// </summary>
         public void Start(string serviceIp, int serviceTcp = 5310, bool autoReconnect = true, int retryConnectionInSec = 30)
         {
-            Interlocked.Increment(ref this.referenceCount);
-            if (this.referenceCount == 1)
+            if (Interlocked.Increment(ref this.referenceCount) == 1)
             {
                 this.serviceIp = serviceIp;
                 this.serviceTcp = serviceTcp;
@@ -109,8 +109,7 @@ namespace ValsaVex.Implementation
         {
             if (this.referenceCount > 0)
             {
-                Interlocked.Decrement(ref this.referenceCount);
-                if (this.referenceCount == 0)
+                if (Interlocked.Decrement(ref this.referenceCount) == 0)
                 {
                     ToTrace(TraceLevel.Info, "Shutdown ZALDETIXConsumer");
                     Close();
@@ -408,6 +407,7 @@ namespace ValsaVex.Implementation
                 state.clientStream = state.clientSocket.GetStream();
                 state.netStreamBuffer = new byte[BufferSize];
                 state.netStreamBufferReceiver = new StringBuilder(BufferSize);
+                state.netStreamDecoder = Encoding.UTF8.GetDecoder();
                 SetGetConnectionState = ZALDETIXConnectionState.Open;
                 OnConnectionStateChanged(new ZALDETIXConnectionStateChangedEvent(state, SetGetConnectionState));
                 state.clientStream.BeginRead(state.netStreamBuffer, 0, ZALDETIXConsumer.BufferSize, ReadStreamCallBack, state);
@@ -507,7 +507,9 @@ namespace ValsaVex.Implementation
                 int bytesRead = state.clientStream.EndRead(ar);
                 if (bytesRead > 0)
                 {
-                    state.netStreamBufferReceiver.Append(Encoding.UTF8.GetString(state.netStreamBuffer, 0, bytesRead));
+                    char[] chars = new char[state.netStreamDecoder.GetCharCount(state.netStreamBuffer, 0, bytesRead)];
+                    state.netStreamDecoder.GetChars(state.netStreamBuffer, 0, bytesRead, chars, 0);
+                    state.netStreamBufferReceiver.Append(chars);
                     FindAllMessages(state, state.netStreamBufferReceiver);
                     state.clientStream.BeginRead(state.netStreamBuffer, 0, BufferSize, ReadStreamCallBack, state);
                 }
@@ -848,8 +850,8 @@ namespace ValsaVex.Implementation
             XElement xmlSessionRoot = MakeBaseZALDETIXXml(DataContext.session, invokeId);
             xmlSessionRoot.Add(
                 new XElement("SessionTerminateResponse",
-                    new XElement("Reconnect", xmlSession.Element("Reconnect")),
-                    new XElement("Reason", xmlSession.Element("Reason"))
+                    new XElement("Reconnect", (string)xmlSession.Element("Reconnect")),
+                    new XElement("Reason", (string)xmlSession.Element("Reason"))
                 )
             );
             //  A connection is only shut for good on request from Server - REconnect=-1
@@ -954,7 +956,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAdmin.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return (bool)xml.Element("Result");
@@ -1008,7 +1010,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAdmin.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return (bool)xml.Element("Result");
@@ -1060,7 +1062,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAdmin.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return new Tuple<bool, string>((bool)xml.Element("Result"), (string)xml.Element("ResultText"));
@@ -1113,7 +1115,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAdmin.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(45)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(45)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return new Tuple<bool, string>((bool)xml.Element("Result"), (string)xml.Element("ResultText"));
@@ -1163,7 +1165,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAdmin.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return new Tuple<bool, string>((bool)xml.Element("Result"), (string)xml.Element("ResultText"));
@@ -1211,7 +1213,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAdmin.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return new Tuple<bool, XElement>((bool)xml.Element("Result"), xml);
@@ -1260,7 +1262,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAdmin.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(45)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(45)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return new Tuple<bool, string>((bool)xml.Element("Result"), (string)xml.Element("ResultText"));
@@ -1309,7 +1311,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAdmin.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromMinutes(30)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromMinutes(30)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return new Tuple<bool, string>((bool)xml.Element("Result"), (string)xml.Element("ResultText"));
@@ -1693,7 +1695,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlSimpleCSTA.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return (bool)xml.Element("Result");
@@ -1757,7 +1759,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlSimpleCSTA.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return (bool)xml.Element("Result");
@@ -1918,7 +1920,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlSMS.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 if ((bool)xml.Element("Result") == false)
@@ -2232,7 +2234,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAppGw.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 var currentProfileId = xml.Elements("Profile")
@@ -2332,7 +2334,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAppGw.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(30)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(30)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return (bool)xml.Element("Result");
@@ -2417,7 +2419,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAppGw.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(20)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return new Tuple<bool, XElement, XElement>(
@@ -2578,7 +2580,7 @@ namespace ValsaVex.Implementation
 
             WriteStream(this, xmlAppGw.ToString(SaveOptions.DisableFormatting));
 
-            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(30)) == true)
+            if (req.WaitEvent.Wait(TimeSpan.FromSeconds(30)) == true && req.Tag != null)
             {
                 XElement xml = (XElement)req.Tag;
                 return (bool)xml.Element("Result");
