@@ -108,6 +108,14 @@ namespace ZALDETIX.Tests
                 found = admin.XAdminTestConfigurationActiveDirectoryLookup("4520000003", null);
                 Assert.True(found.Item1, found.Item2);
                 Assert.Contains("SIP address is sip:carl@zaldetix.local", found.Item2);
+                // an OU whose "æ" comes in two reads: the answer names it whole
+                using (var session = new RawSession(new TcpClient()))
+                {
+                    session.Login("Administrator", "root", "access");
+                    session.Send(new XElement("TestConfigurationRequest", new XElement("ActiveDirectoryLookup", new XAttribute("value", "4520000001"),
+                        new XElement("OU", "OU=Salg og Sæt,DC=zaldetix,DC=local"))), "administration", "æ");
+                    Assert.Contains("OU=Salg og Sæt,DC=zaldetix,DC=local", (string)session.Receive("TestConfigurationResponse").Element("ResultText"));
+                }
             }
             finally
             {

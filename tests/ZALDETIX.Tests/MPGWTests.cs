@@ -58,6 +58,9 @@ namespace ZALDETIX.Tests
             Assert.True(reports.TryTake(out report, 20000));
             Assert.Equal(transactionId, report.TransactionId);
             Assert.True(report.Delivered);
+            // not from another user's number, from the own bound number
+            Assert.Equal(-1, user.SendSMS("4520000001", "4520000003", "Hello"));
+            Assert.True(user.SendSMS("4570000002", "4520000003", "Hello") > 0);
         }
 
         [Fact]
@@ -67,7 +70,8 @@ namespace ZALDETIX.Tests
             var other = ServiceFixture.Login(ZALDETIXSessionContext.Normal, "4520000004", null);
             var profiles = user.GetProfiles();
             Assert.True(profiles.Item1);
-            Assert.Equal(new[] { "1", "70" }, profiles.Item2.Keys.ToArray());
+            // all PNIs' profiles (profile 2 is PNI 1002's)
+            Assert.Equal(new[] { "1", "2", "70" }, profiles.Item2.Keys.ToArray());
             Assert.True(user.SetProfileId("70"));
             ServiceFixture.Until(() => other.CurrentProfileId == "70");
             Assert.False(user.SetProfileId("80"));

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -37,12 +38,18 @@ namespace ZALDETIX.Tests
             return Receive("AuthenticationResponse");
         }
 
-        public void Send(XElement body, string context = "lyncfrontend")
+        /// <summary>
+        /// Send a message; with splitInside, in two writes apart, cut inside the UTF-8 bytes of that character
+        /// </summary>
+        public void Send(XElement body, string context = "lyncfrontend", string splitInside = null)
         {
             var message = new XElement("ZALDETIXMessage", new XAttribute("version", 1), new XAttribute("context", context),
-                new XAttribute("invokeId", ++_invokeId), body);
-            var data = Encoding.UTF8.GetBytes(message.ToString(SaveOptions.DisableFormatting));
-            _client.GetStream().Write(data, 0, data.Length);
+                new XAttribute("invokeId", ++_invokeId), body).ToString(SaveOptions.DisableFormatting);
+            var data = Encoding.UTF8.GetBytes(message);
+            var cut = splitInside == null ? data.Length : Encoding.UTF8.GetByteCount(message.Substring(0, message.IndexOf(splitInside, StringComparison.Ordinal))) + 1;
+            _client.GetStream().Write(data, 0, cut);
+            Thread.Sleep(500);
+            _client.GetStream().Write(data, cut, data.Length - cut);
         }
 
         public XElement Request(XElement body, string response)

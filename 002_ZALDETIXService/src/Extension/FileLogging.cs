@@ -92,11 +92,12 @@ namespace ZALDETIX
             {
                 _fileLoggingTask.Wait(TimeSpan.FromMinutes(5));
             }
+            _fileLoggingTask = null;
         }
 
         public void ProgramTraceLog(TraceLevel infoLevel, string source, string message)
         {
-            if (!_fileLoggingQueue.IsAddingCompleted)
+            if (_fileLoggingQueue != null && !_fileLoggingQueue.IsAddingCompleted)
             {
                 Program_TraceLog(infoLevel, source, message);
             }
@@ -104,7 +105,14 @@ namespace ZALDETIX
 
         private void Program_TraceLog(TraceLevel infoLevel, string source, string message)
         {
-            _fileLoggingQueue.Add(new Tuple<TraceLevel, string, string>(infoLevel, source, message));
+            try
+            {
+                _fileLoggingQueue.Add(new Tuple<TraceLevel, string, string>(infoLevel, source, message));
+            }
+            catch (InvalidOperationException)
+            {
+                // Stop has completed the queue meanwhile
+            }
         }
 
         private void ProcessFileLoggingQueue()

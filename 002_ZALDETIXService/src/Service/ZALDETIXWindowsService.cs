@@ -69,6 +69,9 @@ namespace ZALDETIX
 
         protected override void OnStop()
         {
+            // Stop() of the worker after this stop has ended it
+            if (_stopHandle.IsSet)
+                return;
             FileLogging.Log.ToTrace(TraceLevel.Warning, "Stopping service");
             _stopHandle.Set();
             try

@@ -190,6 +190,7 @@ namespace ZALDETIX.UCMA
             {
                 ToEventLog(System.Diagnostics.EventLogEntryType.Error, "PlatformStartupCallback - Type:" + ex.GetType().ToString() + ", Exception:" + ex.Message);
                 ToTrace(TraceLevel.Error, "PlatformStartupCallback - Type:" + ex.GetType().ToString() + ", Exception:" + ex.Message);
+                this._platform = null;
             }
         }
 
@@ -446,7 +447,16 @@ namespace ZALDETIX.UCMA
         private void MPGW_UserInformationNumberStateChanged(UserInformation user)
         {
             if ((_userInformationNumberStateChangedQueue != null) && (!_userInformationNumberStateChangedQueue.IsAddingCompleted))
-                _userInformationNumberStateChangedQueue.Add(user);
+            {
+                try
+                {
+                    _userInformationNumberStateChangedQueue.Add(user);
+                }
+                catch (InvalidOperationException)
+                {
+                    // StopAggregation has completed the queue meanwhile
+                }
+            }
         }
         #endregion
     }

@@ -96,6 +96,7 @@ namespace ZALDETIX.ClientEndpoint
 
       private byte[] _netStreamBuffer;
       private StringBuilder _netStreamBufferReceiver;
+      private Decoder _netStreamDecoder;
 
       private IPEndPoint _remoteEndPoint;
       private IPEndPoint _localEndPoint;
@@ -122,6 +123,7 @@ namespace ZALDETIX.ClientEndpoint
          _tcpStream = _tcpClient.GetStream();
          _netStreamBuffer = new byte[BufferSize];
          _netStreamBufferReceiver = new StringBuilder(BufferSize);
+         _netStreamDecoder = Encoding.UTF8.GetDecoder();
 
          if (ZALDETIXEndpointDispatch.ZALDETIXEndpointCollections.TryAdd(_remoteEndPoint, this))
             ZALDETIXEndpointDispatch.OnZALDETIXEndpointChanged(this);
@@ -170,6 +172,9 @@ namespace ZALDETIX.ClientEndpoint
             MPGWAggregator.Factory.TraceLog -= ContinuousUpdate_TraceLog;
             MPGWConnection.Factory.TraceLog -= ContinuousUpdate_TraceLog;
             MPGWConnection.Factory.ConnectionStateChanged -= ContinuousUpdate_MPGWConnectionStateChanged;
+            User.UserInformationUcProductChanged -= ContinuousUpdate_UserInformationNumberStateChanged;
+            User.UserInformationProfileIdChanged -= ContinuousUpdate_UserInformationNumberStateChanged;
+            User.UserInformationCliOverrideNumberChanged -= ContinuousUpdate_UserInformationNumberStateChanged;
             User.UserInformationNumberStateChanged -= ContinuousUpdate_UserInformationNumberStateChanged;
             ZALDETIXEndpointDispatch.ZALDETIXEndpointChanged -= ContinuousUpdate_ZALDETIXEndpointChanged;
             LyncUserEndpoint.LyncStatus -= ContinuousUpdate_LyncUserEndpointStatus;
@@ -256,7 +261,9 @@ namespace ZALDETIX.ClientEndpoint
             var read = state._tcpStream.EndRead(ar);
             if (read > 0)
             {
-               state._netStreamBufferReceiver.Append(Encoding.UTF8.GetString(state._netStreamBuffer, 0, read));
+               var chars = new char[state._netStreamDecoder.GetCharCount(state._netStreamBuffer, 0, read)];
+               state._netStreamDecoder.GetChars(state._netStreamBuffer, 0, read, chars, 0);
+               state._netStreamBufferReceiver.Append(chars);
                FindAllMessages(state, state._netStreamBufferReceiver);
                state._tcpStream.BeginRead(state._netStreamBuffer, 0, BufferSize, ReadStreamCallBack, state);
             }
@@ -360,8 +367,7 @@ namespace ZALDETIX.ClientEndpoint
 
       public int MakeInvokeId()
       {
-         Interlocked.Increment(ref _makeInvokeId);
-         return Interlocked.CompareExchange(ref _makeInvokeId, 0, Int32.MaxValue);
+         return Interlocked.Increment(ref _makeInvokeId) & Int32.MaxValue;
       }
 
       private XElement MakeBaseZALDETIXXml(DataContext context, int invokeId)
@@ -546,8 +552,8 @@ namespace ZALDETIX.ClientEndpoint
          var invokeId = (int)xmlRoot.Attribute("invokeId");
          var xmlRespond = MakeBaseZALDETIXXml(DataContext.session, invokeId);
          xmlRespond.Add(new XElement("SessionTerminateResponse",
-                                     new XElement("Reconnect", xmlSession.Element("Reconnect")),
-                                     new XElement("Reason", xmlSession.Element("Reason"))
+                                     new XElement("Reconnect", (string)xmlSession.Element("Reconnect")),
+                                     new XElement("Reason", (string)xmlSession.Element("Reason"))
                                      ));
          WriteStream(this, xmlRespond.ToString(SaveOptions.DisableFormatting));
          ToTrace(TraceLevel.Warning, "SessionTerminateRequest");
@@ -1510,6 +1516,11 @@ namespace ZALDETIX.ClientEndpoint
          try
          {
             var sendFrom = (string)xmlSMS.Element("From") ?? state.Information.UserInformation.Number;
+            if (state.Information.CurrentSessionContext == ZALDETIXSessionContext.Normal && sendFrom != state.Information.UserInformation.Number && sendFrom != state.Information.UserInformation.BoundNumber)
+            {
+               SendSMSResponseXml(state, invokeId, false, "Sender is not the user's number", null);
+               return;
+            }
             var sendTo = (string)xmlSMS.Element("To");
             var message = (string)xmlSMS.Element("Message");
             var sendSMS = new SendSMSRequest();

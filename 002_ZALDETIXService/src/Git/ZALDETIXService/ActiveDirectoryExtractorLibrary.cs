@@ -36,7 +36,7 @@ namespace ActiveDirectoryExtractorLibrary
         {
             get
             {
-                return ExtensionGet("telephoneNumber").ToString();
+                return ExtensionGet("telephoneNumber").FirstOrDefault() as string;
             }
             set
             {
@@ -49,7 +49,7 @@ namespace ActiveDirectoryExtractorLibrary
         {
             get
             {
-                return ExtensionGet("mobile").ToString();
+                return ExtensionGet("mobile").FirstOrDefault() as string;
             }
             set
             {
@@ -62,7 +62,7 @@ namespace ActiveDirectoryExtractorLibrary
         {
             get
             {
-                return ExtensionGet("msRTCSIP-PrimaryUserAddress").ToString();
+                return ExtensionGet("msRTCSIP-PrimaryUserAddress").FirstOrDefault() as string;
             }
             set
             {
@@ -160,7 +160,9 @@ namespace ActiveDirectoryExtractorLibrary
                 using (var searcher = new PrincipalSearcher(queryUser))
                 {
                     searcher.QueryFilter = queryUser;
-                    foreach (var found in searcher.FindAll())
+                    using (var results = searcher.FindAll())
+                    foreach (var found in results)
+                    using (found)
                     {
                         var entry = found.GetUnderlyingObject() as DirectoryEntry;
                         if (entry == null)

@@ -40,7 +40,7 @@ namespace ZALDETIX.MPGW.AppGateway
             uriBuilder.Query = String.Format("token={0}", _token);
 
             // create webclient object
-            WebClient webClient = new WebClient();
+            using WebClient webClient = new WebClient();
             webClient.Headers = WebHeaders;
             webClient.Encoding = Encoding.UTF8;
 

@@ -26,7 +26,7 @@ namespace ZALDETIX.MPGW.AppGateway
             string authJson = JsonConvert.SerializeObject(auth);
 
             // create webclient object
-            WebClient webClient = new WebClient();
+            using WebClient webClient = new WebClient();
             webClient.Headers = WebHeaders;
             webClient.Encoding = Encoding.UTF8;
             webClient.Headers.Add("Content-Type", "application/json");

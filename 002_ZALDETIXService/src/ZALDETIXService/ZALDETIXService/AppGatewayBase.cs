@@ -33,17 +33,20 @@ namespace ZALDETIX.MPGW.AppGateway.RestEndpoint
         {
             get
             {
-                // first time then create headers
-                if (WebHeadersCollection.Count == 0)
+                lock (WebHeadersCollection)
                 {
-                    WebHeadersCollection.Add("User-Agent", "Belverex Mobile Unified Communications Service v" +
-                        System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
+                    // first time then create headers
+                    if (WebHeadersCollection.Count == 0)
+                    {
+                        WebHeadersCollection.Add("User-Agent", "Belverex Mobile Unified Communications Service v" +
+                            System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
 
-                    WebHeadersCollection.Add("Accept", "application/json");
+                        WebHeadersCollection.Add("Accept", "application/json");
+                    }
+
+                    // return a copy of the collection
+                    return new WebHeaderCollection { WebHeadersCollection };
                 }
-
-                // return a copy of the collection
-                return new WebHeaderCollection { WebHeadersCollection };
             }
         }
     }

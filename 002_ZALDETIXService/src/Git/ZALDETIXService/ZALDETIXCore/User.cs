@@ -171,7 +171,7 @@ namespace ZALDETIX
 
             public override int GetHashCode()
             {
-                return base.GetHashCode();
+                return Number == null ? 0 : Number.GetHashCode();
             }
 
             public override string ToString()

@@ -230,6 +230,12 @@ namespace ZALDETIX.MPGW
                 int countAfter = 0;
                 // Get all info information
                 ToTrace(TraceLevel.Info, "Get Statusplan+ Profil informations");
+
+                // Count before update
+                countBefore = User.ProfileNames.Count;
+
+                // Need copy, profiles of no PNI are removed after the last one
+                var keepDictionary = new ConcurrentDictionary<string, ProfileBean>(User.ProfileNames);
                 foreach (string pNI in MPGWConnection.Factory.PNIs)
                 {
                     ProfileCollectionBean profiles = MPGWConnection.Factory.AppProfiles.GetAvailableProfiles(pNI);
@@ -245,11 +251,6 @@ namespace ZALDETIX.MPGW
                         && !string.IsNullOrEmpty(p.EnglishName)
                         ));
 
-                    // Count before update
-                    countBefore = User.ProfileNames.Count;
-
-                    // Need copy
-                    var keepDictionary = new ConcurrentDictionary<string, ProfileBean>(User.ProfileNames);
                     foreach (var profile in profileCollection)
                     {
                         // Add or update profile
@@ -275,18 +276,19 @@ namespace ZALDETIX.MPGW
                         // Remove value from collection
                         keepDictionary.TryRemove(result.Id, out unused);
                     }
-
-                    // Remove values
-                    foreach (var profile in keepDictionary)
-                    {
-                        // Remove profile
-                        ProfileBean unused = null;
-                        User.ProfileNames.TryRemove(profile.Key, out unused);
-                    }
-
-                    // Count after update
-                    countAfter = User.ProfileNames.Count;
                 }
+
+                // Remove values
+                foreach (var profile in keepDictionary)
+                {
+                    // Remove profile
+                    ProfileBean unused = null;
+                    if (User.ProfileNames.TryRemove(profile.Key, out unused))
+                        profileChanged.Add(profile.Key);
+                }
+
+                // Count after update
+                countAfter = User.ProfileNames.Count;
 
                 // User changed/added/removed
                 if (profileChanged.Count > 0 || countBefore != countAfter)

@@ -355,21 +355,22 @@ namespace ZALDETIX.MPGW
                 ToTrace(TraceLevel.Info, "MPGW system status is " + status.systemStatus);
                 AppGatewayLogin();
 
-                eventChannel = (HttpWebRequest)WebRequest.Create(_eventChannelUrl);
-                eventChannel.Credentials = CstaOperations.Credentials;
-                eventChannel.ReadWriteTimeout = Timeout.Infinite;
-                eventChannel.ConnectionGroupName = "MPGWEvents";
-                var stream = eventChannel.GetResponse().GetResponseStream();
+                // held in eventChannel once stored: a failure before that is this connection's own
+                var request = (HttpWebRequest)WebRequest.Create(_eventChannelUrl);
+                request.Credentials = CstaOperations.Credentials;
+                request.ReadWriteTimeout = Timeout.Infinite;
+                request.ConnectionGroupName = "MPGWEvents";
+                var stream = request.GetResponse().GetResponseStream();
                 lock (_syncRoot)
                 {
                     if (ConnectionState != MPGWConnectionState.Authenticating)
                     {
-                        eventChannel.Abort();
+                        request.Abort();
                         return;
                     }
-                    _eventChannel = eventChannel;
+                    _eventChannel = eventChannel = request;
+                    SetConnectionState(MPGWConnectionState.Open);
                 }
-                SetConnectionState(MPGWConnectionState.Open);
                 MonitorStart();
                 ReadEvents(new StreamReader(stream, Encoding.UTF8));
                 throw new IOException("Event channel closed by MPGW");
