@@ -87,10 +87,10 @@ namespace ValsaVex.ViewModel
                     UserCollection.Add(new UserStatus(user));
                 }
 
-                foreach (var newUser in updatedUserInformations)
+                foreach (var userStatusUpdate in updatedUserInformations)
                 {
-                    newUser.UserInCollection.MPGWUserStatus = newUser.UserUpdate;
-                    newUser.UserInCollection.AllPropertyHasChanged();
+                    userStatusUpdate.UserInCollection.MPGWUserStatus = userStatusUpdate.UserUpdate;
+                    userStatusUpdate.UserInCollection.AllPropertyHasChanged();
                 }
 
             }));

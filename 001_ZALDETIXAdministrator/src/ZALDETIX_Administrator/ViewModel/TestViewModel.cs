@@ -214,20 +214,20 @@ namespace ValsaVex.ViewModel
 		{
 			Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 				{
-					var deleteList = userStatus.Users.Where(u => UserCollection.Any(c => c.Number == u.Number) == false).ToList();
+					var newUserInformations = userStatus.Users.Where(u => UserCollection.Any(c => c.Number == u.Number) == false).ToList();
 
 					var updateList = userStatus.Users.Where(u => UserCollection.Any(c => c.Number == u.Number)).Select(
 						u => new {u, userInCollection = UserCollection.First(c => c.Number == u.Number)}).Select(
 						c => new {UserUpdate = c.u, c.userInCollection}).ToList();
 
-					var addList = UserCollection.Where(u => userStatus.Users.Any(c => c.Number == u.Number) == false).ToList();
+					var deletedUsers = UserCollection.Where(u => userStatus.Users.Any(c => c.Number == u.Number) == false).ToList();
 
-					foreach (UserStatus user in addList)
+					foreach (UserStatus user in deletedUsers)
 					{
 						UserCollection.Remove(user);
 					}
 
-					foreach (UserInformation user in deleteList)
+					foreach (UserInformation user in newUserInformations)
 					{
 						UserCollection.Add(new UserStatus(user));
 					}
