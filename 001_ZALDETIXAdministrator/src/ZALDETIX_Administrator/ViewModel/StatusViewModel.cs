@@ -99,7 +99,7 @@ namespace ValsaVex.ViewModel
         private void CheckCertificate()
         {
             Certificate = "Checking certificate";
-            CertificateColor = SetStatusColor(Status.Information);
+            CertificateColor = GetStatusColor(Status.Information);
 
             new Thread(() =>
             {
@@ -108,12 +108,12 @@ namespace ValsaVex.ViewModel
                 var message = result.Item2;
 
                 Certificate = resultStatus ? "Found" : message;
-                CertificateColor = resultStatus ? SetStatusColor(Status.Ok) : SetStatusColor(Status.Error);
+                CertificateColor = resultStatus ? GetStatusColor(Status.Ok) : GetStatusColor(Status.Error);
 
             }) { Name = "CheckCertificate", IsBackground = true }.Start();
         }
 
-        private SolidColorBrush SetStatusColor(Status status)
+        private SolidColorBrush GetStatusColor(Status status)
         {
             switch (status)
             {
@@ -143,19 +143,19 @@ namespace ValsaVex.ViewModel
 
             if (BelverexStatus == MPGWConnectionState.Broken)
             {
-                 BelverexStatusColor = SetStatusColor(Status.Error);
+                 BelverexStatusColor = GetStatusColor(Status.Error);
             }
             if (BelverexStatus == MPGWConnectionState.Closed)
             {
-                BelverexStatusColor = SetStatusColor(Status.Information);
+                BelverexStatusColor = GetStatusColor(Status.Information);
             }
             if (BelverexStatus == MPGWConnectionState.Authenticating)
             {
-                BelverexStatusColor = SetStatusColor(Status.Information);
+                BelverexStatusColor = GetStatusColor(Status.Information);
             }
             if (BelverexStatus == MPGWConnectionState.Open)
             {
-                BelverexStatusColor = SetStatusColor(Status.Ok);
+                BelverexStatusColor = GetStatusColor(Status.Ok);
             }
 
         }
@@ -166,22 +166,22 @@ namespace ValsaVex.ViewModel
 
             if (ConnectionState == ZALDETIXConnectionState.Broken)
             {
-                ConnectionStateColor = SetStatusColor(Status.Error);
+                ConnectionStateColor = GetStatusColor(Status.Error);
 
                 Certificate = "Can't check certificate";
-                CertificateColor = SetStatusColor(Status.Error);
+                CertificateColor = GetStatusColor(Status.Error);
             }
             if (ConnectionState == ZALDETIXConnectionState.Closed)
             {
-                ConnectionStateColor = SetStatusColor(Status.Information);
+                ConnectionStateColor = GetStatusColor(Status.Information);
             }
             if (ConnectionState == ZALDETIXConnectionState.Connecting)
             {
-                ConnectionStateColor = SetStatusColor(Status.Information);
+                ConnectionStateColor = GetStatusColor(Status.Information);
             }
             if (ConnectionState == ZALDETIXConnectionState.Open)
             {
-                ConnectionStateColor = SetStatusColor(Status.Ok);
+                ConnectionStateColor = GetStatusColor(Status.Ok);
             }
         }
 
