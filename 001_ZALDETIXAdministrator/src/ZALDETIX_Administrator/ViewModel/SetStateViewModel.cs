@@ -33,8 +33,8 @@ namespace ValsaVex.ViewModel
         {
             get
             {
-                var states = typeof(MPGWUserStatus.UserInformation.MemberState);
-                 return Enum.GetValues(states).Cast<MPGWUserStatus.UserInformation.MemberState>();
+                var type = typeof(MPGWUserStatus.UserInformation.MemberState);
+                return Enum.GetValues(type).Cast<MPGWUserStatus.UserInformation.MemberState>();
             }
         }
 
