@@ -32,23 +32,23 @@ namespace ValsaVex.Common
             this.Click2SMSHotKey = (string)config.Element("Click2SMSHotKey");
 
             this.StatusplanConnectionString = (String)config.Element("StatusplanSettings");
-            ConnectionStringBuilder _b = new ConnectionStringBuilder(this.StatusplanConnectionString);
+            ConnectionStringBuilder statusplanSettings = new ConnectionStringBuilder(this.StatusplanConnectionString);
             this.StatusplanSettings = new Statusplan()
             {
-                UserId = _b["user id"],
-                Password = _b["password"]
+                UserId = statusplanSettings["user id"],
+                Password = statusplanSettings["password"]
             };
 
             this.AppGatewayPollDelay = (int)config.Element("AppGatewayPollDelay");
 
-            var _l = config.Element("Lync");
-            if (_l != null)
+            var lync = config.Element("Lync");
+            if (lync != null)
             {
                 this.Lync = new Lync
                 {
-                    IsEnabled = (Boolean?)_l.Attribute("enabled") ?? false,
-                    Port = (int)_l.Attribute("port"),
-                    Gruu = (String)_l
+                    IsEnabled = (Boolean?)lync.Attribute("enabled") ?? false,
+                    Port = (int)lync.Attribute("port"),
+                    Gruu = (String)lync
                 };
             }
             else
@@ -56,8 +56,8 @@ namespace ValsaVex.Common
                 this.Lync = new Lync();
             }
 
-            var _ous = config.Elements("ActiveDirectory").Elements("OU").Select(ou => (String)ou);
-            this.ActiveDirectory = new ActiveDirectory { OrganizationalUnits = _ous.ToList() };
+            var ous = config.Elements("ActiveDirectory").Elements("OU").Select(ou => (String)ou);
+            this.ActiveDirectory = new ActiveDirectory { OrganizationalUnits = ous.ToList() };
         }
     }
 }

@@ -59,13 +59,13 @@ namespace ValsaVex.Common
 
         public override string ToString()
         {
-            var _b = new System.Text.StringBuilder();
+            var sb = new System.Text.StringBuilder();
             foreach (var o in this._options)
             {
-                _b.AppendFormat("{0}={1};", o.Key, o.Value);
+                sb.AppendFormat("{0}={1};", o.Key, o.Value);
             }
 
-            return _b.ToString();
+            return sb.ToString();
         }
     }
 }
