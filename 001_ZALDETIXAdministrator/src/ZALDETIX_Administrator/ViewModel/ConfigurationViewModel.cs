@@ -194,7 +194,7 @@ namespace ValsaVex.ViewModel
         {
             var testView = new TestOrganisationUnitView(OUCollection)
                 {
-                    Owner = (Window) MainViewModel.ContextView
+                    Owner = MainViewModel.ContextView
                 };
             testView.ShowDialog();
             UpdateView();
