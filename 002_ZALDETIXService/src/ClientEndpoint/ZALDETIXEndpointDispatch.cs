@@ -130,10 +130,10 @@ namespace ZALDETIX.ClientEndpoint
             {
                 try
                 {
-                    IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, port);
-                    ToEventLog(EventLogEntryType.Information, "Startup at " + remoteEndPoint);
-                    ToTrace(TraceLevel.Warning, "Startup at " + remoteEndPoint);
-                    _zaldetixServiceListen = new TcpListener(remoteEndPoint);
+                    IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, port);
+                    ToEventLog(EventLogEntryType.Information, "Startup at " + localEndPoint);
+                    ToTrace(TraceLevel.Warning, "Startup at " + localEndPoint);
+                    _zaldetixServiceListen = new TcpListener(localEndPoint);
                     _zaldetixServiceListen.Start();
                     _zaldetixServiceListen.BeginAcceptTcpClient(AcceptTcpClientCallBack, _zaldetixServiceListen);
                     successful = true;
@@ -198,16 +198,16 @@ namespace ZALDETIX.ClientEndpoint
         /// <param name="ar"></param>
         private void AcceptTcpClientCallBack(IAsyncResult ar)
         {
-            TcpListener _zaldetixServiceListen = (TcpListener)ar.AsyncState;
+            TcpListener listener = (TcpListener)ar.AsyncState;
             try
             {
-                TcpClient client = _zaldetixServiceListen.EndAcceptTcpClient(ar);
+                TcpClient client = listener.EndAcceptTcpClient(ar);
 
-                ZALDETIXEndpoint __endpoint = new ZALDETIXEndpoint(client)
+                ZALDETIXEndpoint endpoint = new ZALDETIXEndpoint(client)
                 {
                     TraceLevel = System.Diagnostics.TraceLevel.Verbose
                 };
-                __endpoint.Start();
+                endpoint.Start();
             }
             catch (ObjectDisposedException)
             {
@@ -219,7 +219,7 @@ namespace ZALDETIX.ClientEndpoint
             }
             try
             {
-                _zaldetixServiceListen.BeginAcceptTcpClient(AcceptTcpClientCallBack, _zaldetixServiceListen);
+                listener.BeginAcceptTcpClient(AcceptTcpClientCallBack, listener);
             }
             catch (Exception ex)
             {
