@@ -160,8 +160,7 @@ namespace ValsaVex.Implementation
             {
                 lock (zaldetixConnectionStateSyncRoot)
                 {
-                    ZALDETIXConnectionState rv = zaldetixConnectionState;
-                    return rv;
+                    return zaldetixConnectionState;
                 }
             }
         }
@@ -175,8 +174,7 @@ namespace ValsaVex.Implementation
             {
                 lock (zaldetixConnectionStateSyncRoot)
                 {
-                    ZALDETIXConnectionState rv = zaldetixConnectionState;
-                    return rv;
+                    return zaldetixConnectionState;
                 }
             }
             set
