@@ -840,7 +840,7 @@ namespace ZALDETIX.ClientEndpoint
          }
       }
 
-      private void ContinuousUpdate_UserInformationNumberStateChanged(User.UserInformation state)
+      private void ContinuousUpdate_UserInformationNumberStateChanged(User.UserInformation userInformation)
       {
          try
          {
@@ -1378,9 +1378,9 @@ namespace ZALDETIX.ClientEndpoint
          string message = null;
          try
          {
-            var gr = MPGWConnection.Factory.CstaOperations.EndMakeCall(ar);
-            state.Item1.Information.UserInformation.MakeCallRequestConnectionId = gr.callingDevice;
-            ToTrace(TraceLevel.Info, "MakeCallSimpleCallBack - CallingDevice:" + state.Item3.callingDevice.deviceIdentifier + ", CalledDirectoryNumber:" + state.Item3.calledDirectoryNumber.deviceIdentifier + ", connectionId:" + gr.callingDevice.callID + ":" + gr.callingDevice.deviceID);
+            var makeCallResponse = MPGWConnection.Factory.CstaOperations.EndMakeCall(ar);
+            state.Item1.Information.UserInformation.MakeCallRequestConnectionId = makeCallResponse.callingDevice;
+            ToTrace(TraceLevel.Info, "MakeCallSimpleCallBack - CallingDevice:" + state.Item3.callingDevice.deviceIdentifier + ", CalledDirectoryNumber:" + state.Item3.calledDirectoryNumber.deviceIdentifier + ", connectionId:" + makeCallResponse.callingDevice.callID + ":" + makeCallResponse.callingDevice.deviceID);
             result = true;
          }
          catch (SoapException ex)
@@ -1907,14 +1907,14 @@ namespace ZALDETIX.ClientEndpoint
       {
          try
          {
-            var xProfiles1 = User.ProfileNames.Select(p => new XElement("Profile",
+            var xProfiles = User.ProfileNames.Select(p => new XElement("Profile",
                                                                         new XAttribute("id", p.Key),
                                                                         new XAttribute("name", p.Value.Name),
                                                                         new XAttribute("englishName", p.Value.EnglishName),
                                                                         Information.UserInformation.ProfileId == p.Key ? new XAttribute("active", true) : null
                                                       )
                                               );
-            var xmlBody = new XElement("ProfileRequest", xProfiles1);
+            var xmlBody = new XElement("ProfileRequest", xProfiles);
             var xmlRespond = MakeBaseZALDETIXXml(DataContext.appgateway, MakeInvokeId());
             xmlRespond.Add(xmlBody);
             WriteStream(this, xmlRespond.ToString(SaveOptions.DisableFormatting));
@@ -2139,7 +2139,7 @@ namespace ZALDETIX.ClientEndpoint
          WriteStream(state, xmlRespond.ToString(SaveOptions.DisableFormatting));
       }
 
-      private void ContinuousUpdateSipAddressList_UserInformationUcProductChanged(User.UserInformation state)
+      private void ContinuousUpdateSipAddressList_UserInformationUcProductChanged(User.UserInformation user)
       {
          try
          {
@@ -2165,26 +2165,26 @@ namespace ZALDETIX.ClientEndpoint
          // this client will change ProfileId from 1 to for example 70.
          try
          {
-            foreach (var y in xmlLync.Elements("SipAddress"))
+            foreach (var xmlSipAddress in xmlLync.Elements("SipAddress"))
             {
-               var sipAddress = (string)y.Attribute("uri");
-               var endpointType = (string)y.Attribute("endpointType");
-               var x = User.Informations.Values.FirstOrDefault(u => !string.IsNullOrWhiteSpace(sipAddress) && u.LyncUserSipUri == sipAddress);
-               if (x == null)
+               var sipAddress = (string)xmlSipAddress.Attribute("uri");
+               var endpointType = (string)xmlSipAddress.Attribute("endpointType");
+               var user = User.Informations.Values.FirstOrDefault(u => !string.IsNullOrWhiteSpace(sipAddress) && u.LyncUserSipUri == sipAddress);
+               if (user == null)
                {
                   ToTrace(TraceLevel.Warning, "UnsolicitedSipRegistertXml - Sip Address: [" + sipAddress + " (" + endpointType + ")] not found in In-memory database");
                }
-               else if (x.ProfileId == "1")
+               else if (user.ProfileId == "1")
                {
-                  var y1 = RegistrySettings.Values.LyncSipRegisterChangeProfileId.ToString(CultureInfo.InvariantCulture);
-                  if (User.ProfileNames.ContainsKey(y1))
+                  var profileId = RegistrySettings.Values.LyncSipRegisterChangeProfileId.ToString(CultureInfo.InvariantCulture);
+                  if (User.ProfileNames.ContainsKey(profileId))
                   {
-                     ToTrace(TraceLevel.Verbose, "UnsolicitedSipRegistertXml - Change ProfileId from 1 to " + y1 + " on Sip Address: [" + sipAddress + " (" + endpointType + ")], Mobile:" + x.Number);
-                     MPGWConnection.Factory.AppProfiles.BeginSetProfileForMember(x.PNIId, x.Number, y1, UnsolicitedSipRegistertSetProfileCallback, Tuple.Create(x, y1));
+                     ToTrace(TraceLevel.Verbose, "UnsolicitedSipRegistertXml - Change ProfileId from 1 to " + profileId + " on Sip Address: [" + sipAddress + " (" + endpointType + ")], Mobile:" + user.Number);
+                     MPGWConnection.Factory.AppProfiles.BeginSetProfileForMember(user.PNIId, user.Number, profileId, UnsolicitedSipRegistertSetProfileCallback, Tuple.Create(user, profileId));
                   }
                   else
                   {
-                     ToTrace(TraceLevel.Warning, "UnsolicitedSipRegistertXml - ProfileId " + y1 + " not found in local cache");
+                     ToTrace(TraceLevel.Warning, "UnsolicitedSipRegistertXml - ProfileId " + profileId + " not found in local cache");
                   }
                }
             }
