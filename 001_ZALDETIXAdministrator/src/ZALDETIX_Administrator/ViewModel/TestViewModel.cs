@@ -173,9 +173,9 @@ namespace ValsaVex.ViewModel
 		{
 			try
 			{
-				var messageUuid = MainViewModel.ZALDETIXConnection.EndSendSMS(ar);
+				var transactionId = MainViewModel.ZALDETIXConnection.EndSendSMS(ar);
 
-				if (messageUuid != -1)
+				if (transactionId != -1)
 				{
 					Application.Current.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("The SMS was sent.", "Send SMS", MessageBoxButton.OK, MessageBoxImage.Information)));
 				}
