@@ -1221,7 +1221,7 @@ namespace ZALDETIX.ClientEndpoint
             var dropPath = (string)xmlAdmin.Element("DropPath");
             var packageTo = Path.Combine(dropPath, string.Format("Belverex.ZALDETIX.LogAndSettings.{0}.zip", DateTime.Now.ToString("yyyy-MM-dd.HHmm")));
 
-            var availableLogs = from file in Directory.EnumerateFiles(RegistrySettings.Values.LoggingPath, string.Format("*{0}", ".Belverex.ZALDETIX.txt"))
+            var availableLogs = from file in Directory.EnumerateFiles(RegistrySettings.Values.LoggingPath, string.Format("*{0}", FileLogging.FileLogName))
                                 let fileName = Path.GetFileName(file)
                                 select new { file, fileDatePart = fileName.Substring(0, 10) };
 
@@ -1354,8 +1354,7 @@ namespace ZALDETIX.ClientEndpoint
                   makeCall.callingDevice = new ExtendedDeviceID { deviceIdentifier = callingDevice };
                   makeCall.calledDirectoryNumber = new DeviceID { deviceIdentifier = calledDirectory };
                   ToTrace(TraceLevel.Info, "MakeCallSimpleRequestXml - CallingDevice:" + makeCall.callingDevice.deviceIdentifier + ", CalledDirectoryNumber:" + makeCall.calledDirectoryNumber.deviceIdentifier);
-                  var ts = Tuple.Create(state, invokeId, makeCall);
-                  MPGWConnection.Factory.CstaOperations.BeginMakeCall(makeCall, MakeCallSimpleCallBack, ts);
+                  MPGWConnection.Factory.CstaOperations.BeginMakeCall(makeCall, MakeCallSimpleCallBack, Tuple.Create(state, invokeId, makeCall));
                }
                else
                {
