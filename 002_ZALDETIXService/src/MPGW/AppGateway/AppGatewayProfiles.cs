@@ -141,7 +141,7 @@ namespace ZALDETIX.MPGW.AppGateway
             webClient.Headers.Add("Content-Type", "application/json");
 
             // encode json to utf8 string
-            byte[] apBytes = System.Text.Encoding.UTF8.GetBytes(apJson.ToString());
+            byte[] apBytes = System.Text.Encoding.UTF8.GetBytes(apJson);
 
             // upload json stream to application gateway
             byte[] responseJson = webClient.UploadData(uriBuilder.Uri, "PUT", apBytes);
