@@ -144,17 +144,17 @@ namespace ZALDETIX
                 var logFileToKeep = _startupDateTime.Date - TimeSpan.FromDays(14);
                 var existingLogFiles = (from filterFile in Directory.EnumerateFiles(path, string.Format("*{0}", FileLogName))
                                         select new { filterFile, fileDatePart = Path.GetFileName(filterFile).Substring(0, 10) }
-                                       into @t
+                                       into t
                                         where Regex.IsMatch(t.fileDatePart, @"^\d{4}-\d{2}-\d{2}", RegexOptions.Singleline)
                                         select t.filterFile);
 
                 var deleteLogFiles = (from file in existingLogFiles
                                       select new { file, fileDatePart = Path.GetFileName(file).Substring(0, 10) }
-                                         into @t
+                                         into t
                                       select new { t, fileDate = DateTime.ParseExact(t.fileDatePart, "yyyy-MM-dd", CultureInfo.InvariantCulture) }
-                                         into @t
-                                      where @t.fileDate < logFileToKeep
-                                      select new { fileName = @t.t.file, @t.fileDate });
+                                         into t
+                                      where t.fileDate < logFileToKeep
+                                      select new { fileName = t.t.file, t.fileDate });
                 int deleteCount = 0;
                 foreach (var file in deleteLogFiles)
                 {
