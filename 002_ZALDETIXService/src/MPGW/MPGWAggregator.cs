@@ -488,7 +488,7 @@ namespace ZALDETIX.MPGW
                     _appGatewayPollTimer = new Timer(AppGatewayPollTimer,
                         this,
                         TimeSpan.FromSeconds(RegistrySettings.Values.MPGWAppGatewayPollDelay),
-                        TimeSpan.FromMilliseconds(-1));
+                        Timeout.InfiniteTimeSpan);
                 }
             }
         }
@@ -577,7 +577,7 @@ namespace ZALDETIX.MPGW
                     // Restart app gateway poll timer
                     _appGatewayPollTimer.Change(
                         TimeSpan.FromSeconds(RegistrySettings.Values.MPGWAppGatewayPollDelay),
-                        TimeSpan.FromMilliseconds(-1));
+                        Timeout.InfiniteTimeSpan);
                 }
             }
         }

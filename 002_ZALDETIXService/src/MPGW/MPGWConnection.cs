@@ -491,7 +491,7 @@ namespace ZALDETIX.MPGW
             lock (_syncRoot)
             {
                 StopReconnectTimer();
-                _reconnectTimer = new Timer(state => Start(), null, TimeSpan.FromSeconds(delay), TimeSpan.FromMilliseconds(-1));
+                _reconnectTimer = new Timer(state => Start(), null, TimeSpan.FromSeconds(delay), Timeout.InfiniteTimeSpan);
             }
         }
 
