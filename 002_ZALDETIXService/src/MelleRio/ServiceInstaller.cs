@@ -15,14 +15,14 @@ namespace MelleRio
             Installers.Add(spi);
 
             //Service Installer
-            System.ServiceProcess.ServiceInstaller PersonalServiceProcessInstaller = new System.ServiceProcess.ServiceInstaller();
-            PersonalServiceProcessInstaller.ServiceName = Product.INSTANCE_DISPLAYED_NAME;
-            PersonalServiceProcessInstaller.DisplayName = Product.INSTANCE_DISPLAYED_NAME;
-            PersonalServiceProcessInstaller.Description = "Microsoft Lync - MelleRio";
-            PersonalServiceProcessInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+            System.ServiceProcess.ServiceInstaller serviceInstaller = new System.ServiceProcess.ServiceInstaller();
+            serviceInstaller.ServiceName = Product.INSTANCE_DISPLAYED_NAME;
+            serviceInstaller.DisplayName = Product.INSTANCE_DISPLAYED_NAME;
+            serviceInstaller.Description = "Microsoft Lync - MelleRio";
+            serviceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
 
             //Add Installer to the Collection of Installers
-            Installers.Add(PersonalServiceProcessInstaller);
+            Installers.Add(serviceInstaller);
         }
     }
 }
