@@ -314,7 +314,7 @@ namespace ValsaVex.Implementation
                 if (state.useRetryConnectionTimer)
                 {
                     ToTrace(TraceLevel.Info, "Retry connection " + state.serviceIp + ":" + state.serviceTcp + " in " + this.retryConnectionInSec + " sec");
-                    state.retryConnectionTimer = new Timer(RetryConnection, state, TimeSpan.FromSeconds(this.retryConnectionInSec), TimeSpan.FromMilliseconds(-1));
+                    state.retryConnectionTimer = new Timer(RetryConnection, state, TimeSpan.FromSeconds(this.retryConnectionInSec), Timeout.InfiniteTimeSpan);
                 }
                 else
                 {
